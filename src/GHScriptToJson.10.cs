@@ -1,0 +1,11 @@
+using Grasshopper.Kernel;
+
+namespace ValriVan.Components
+{
+    /// <summary>
+    /// Component to convert Grasshopper scripts to JSON format
+    /// </summary>
+    public partial class GHScriptToJson : GH_Component
+    {
+    }
+}
