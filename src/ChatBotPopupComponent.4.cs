@@ -1,11 +1,5 @@
-using ValriVan.Converters;
-using ValriVan.Handlers;
-using ValriVan.Llm;
-using ValriVan.Llm.Tools.Agent;
 using ValriVan.Prompts;
 using ValriVan.Utils;
-using ValriVan.Widgets;
-using Eto.Drawing;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Newtonsoft.Json;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
-using ValriVan.Components.Forms;
 using ValriVan.Prompts;
 using static ValriVan.Prompts.PromptData;
 

@@ -23,12 +23,12 @@ namespace ValriVan.Components
     /// <summary>
     /// WolfGH Component that asks a chatbot for an answer to a prompt
     /// </summary>
-    public class ChatBotPopupComponent : GH_Component
+    public class ChatBotComponent : GH_Component
     {
         /// <summary>
         /// Constructor
         /// </summary>
-        public ChatBotPopupComponent()
+        public ChatBotComponent()
           : base("ChatBot", "ChatBot",
                   "Chatbot Popup In Wolf",
                   "Wolf", "Actions")

@@ -10,7 +10,6 @@ using System.Media;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static Rhino.UI.EtoExtensions;
 using Grasshopper.GUI;
 using ValriVan.Components.Search;
 using ValriVan.Components;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ValriVan.Commands;
-using ValriVan.Utilities;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using Newtonsoft.Json;

@@ -10,7 +10,6 @@ using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Rhino.UI;
 using Grasshopper.GUI.Canvas;
-using ValriVan.Components.WebServer;
 using System.Reflection;
 
 namespace ValriVan.Components

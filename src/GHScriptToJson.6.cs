@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Collections;
 using System.ComponentModel;
 using System.Runtime.Versioning;
@@ -15,9 +17,6 @@ using Grasshopper.Kernel.Parameters.Hints;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using Grasshopper.Special;
-using ValriVan.Script;
-using ValriVan.Storage;
-using Eto.Forms;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
@@ -25,7 +24,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Drawing;
 using System.Net.Http.Headers;
-using System.Threading.Channels;
 using System.Xml.Linq;
 
 namespace ValriVan.Components

@@ -9,7 +9,6 @@ using System.Reflection;
 using Grasshopper.Kernel.Special;
 using System.IO;
 using System.Windows.Forms;
-using ValriVan.Categories;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.GUI.Canvas;
 using ValriVan.Prompts;
