@@ -271,7 +271,7 @@ namespace ValriVan.Components
                 }
                 
                 // Create principal indicators with the current execution ID offset
-                CreatePrincipalIndicatorsSimple(doc, promptData, idOffset);
+                CreatePrincipalIndicatorsSimple(promptData, idOffset);
                 
                 // Create a compatible PromptData object for connections
                 lastPromptData = new PromptData

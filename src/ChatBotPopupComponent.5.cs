@@ -210,10 +210,10 @@ namespace ValriVan.Components
             {
                 foreach (var originalAddition in lastPromptData.Additions)
                 {
-                    // Try to find components with this original ID or any execution count versions
+                    // Stored IDs carry the last execution's offset; try the original ID with every execution's offset
                     for (int execCount = 1; execCount <= executionCount; execCount++)
                     {
-                        int checkId = originalAddition.Id + (execCount * 1000);
+                        int checkId = originalAddition.Id - executionCount * 1000 + execCount * 1000;
                         if (ValriVan.Utils.GraphUtil.TryGetCreatedComponent(checkId, out var component))
                         {
                             doc.RemoveObject(component, false);

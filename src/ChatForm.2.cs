@@ -13,7 +13,7 @@ namespace ValriVan.Components
                 
             // Advanced scoring with multiple factors
             var stopWords = new HashSet<string> { "the", "and", "or", "but", "in", "on", "at", "to", "for", "of", "with", "by", "a", "an", "is", "are", "was", "were" };
-            var keywords = prompt.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            var keywords = prompt.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                                .Where(w => w.Length > 2 && !stopWords.Contains(w))
                                .ToList();
                                

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace ValriVan.Components
 {
@@ -63,8 +64,18 @@ namespace ValriVan.Components
             }
         }
 
-        private void AddChatMessage(string sender, string message, bool isFromWolf)
+        private void AddChatMessage(string sender, string message) => AddChatMessage(sender, message, sender == "Wolf" || sender == "System");
+
+        private void AddChatMessage(string sender, string message, bool isFromWolf = true, bool allowHtml = false)
         {
+            // HTML replies are shown as readable text: line breaks kept, each link as its text and address
+            if (allowHtml && message != null)
+            {
+                message = Regex.Replace(message, @"<br\s*/?>\s*", "\n", RegexOptions.IgnoreCase);
+                message = Regex.Replace(message, @"<a\s+href='(?:mailto:)?([^']*)'>([^<]*)</a>", m => m.Groups[2].Value == m.Groups[1].Value ? m.Groups[1].Value : $"{m.Groups[2].Value} ({m.Groups[1].Value})", RegexOptions.IgnoreCase);
+                message = Regex.Replace(message, "<[^>]+>", "");
+            }
+
             // Validate parameters to prevent null reference issues
             if (string.IsNullOrWhiteSpace(sender))
                 sender = isFromWolf ? "Wolf" : "User";

@@ -99,7 +99,7 @@ namespace ValriVan.Components
                 // Extract plugin information from component GUIDs
                 try
                 {
-                    string comp = await GetPluginInfoFromScriptComponents(this, scriptData);
+                    string comp = await GetPluginInfoFromScriptComponents(scriptData);
                     response += $"{comp}\n\n";
                 }
                 catch (Exception ex)

@@ -685,7 +685,7 @@ namespace ValriVan.Components
 
                 // Try keyword search first
                 AddChatMessage("System", "üîç Trying keyword search...");
-                scriptJson = parentComponent.FindSimilarScript(prompt);
+                scriptJson = parentComponent.FindSimilarScript(prompt, keywordPrecision);
 
                 // Both searches report "no match" with the exact string "{}", so this test must
                 // stay an exact comparison.
@@ -693,7 +693,7 @@ namespace ValriVan.Components
                 {
                     AddChatMessage("System", "üîÑ Keyword search failed, trying AI semantic search...");
                     // Fall back to AI semantic search
-                    scriptJson = await parentComponent.FindSimilarScriptAI(prompt);
+                    scriptJson = await parentComponent.FindSimilarScriptAI(prompt, searchPrecision, keywordPrecision);
 
                     // If both searches failed, provide helpful feedback
                     if (scriptJson == "{}")
@@ -807,7 +807,7 @@ namespace ValriVan.Components
                 string token = "YOUR_HUGGINGFACE_TOKEN"; // Read-only token for community access
                 // The file name's space is written as %20 so the URL stays valid; owner and
                 // repository are filled in from the two strings above.
-                string fileUrl = $"https://huggingface.co/datasets/{repoOwner}/{repoName}/raw/main/Wolf%20community.json";
+                string fileUrl = ValriVan.Utils.CompatibilityHelper.GetHuggingFaceUrl($"https://huggingface.co/datasets/{repoOwner}/{repoName}/raw/main/Wolf%20community.json");
 
                 // A new client is created for this call and disposed when the using block ends.
                 using (var httpClient = new HttpClient())

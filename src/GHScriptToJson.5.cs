@@ -329,8 +329,8 @@ namespace ValriVan.Components
                         id = idMap[obj],
                         type = typeName,
                         objectType,
-                        componentGuid,
-                        parameters,
+                        guid = componentGuid,
+                        @params = parameters,
                         position = new ComponentPosition { x = relativeX, y = relativeY },
                         inputSettings,
                         outputSettings,
@@ -360,7 +360,7 @@ namespace ValriVan.Components
                                 var connectionKey = $"{idMap[sourceObj]}-{sourceParam.Name}-{idMap[targetObj]}-{recipient.Name}";
                                 if (!processedConnections.Contains(connectionKey))
                                 {
-                                    connectionsList.Add(new { from = new { id = idMap[sourceObj], param = sourceParam.Name }, to = new { id = idMap[targetObj], param = recipient.Name } });
+                                    connectionsList.Add(new { from = new { id = idMap[sourceObj], output = sourceParam.Name }, to = new { id = idMap[targetObj], input = recipient.Name } });
                                     processedConnections.Add(connectionKey);
                                 }
                             }
@@ -399,8 +399,8 @@ namespace ValriVan.Components
                             email = userInfo.Email,
                             linkedin_id = userInfo.LinkedInId
                         },
-                        description,
-                        data = new { 
+                        Description = description,
+                        output = new { 
                             components = componentsList, 
                             connections = connectionsList
                         }
@@ -411,8 +411,8 @@ namespace ValriVan.Components
                     // Standard export without user info
                     jsonData = new
                     {
-                        description,
-                        data = new { 
+                        Description = description,
+                        output = new { 
                             components = componentsList, 
                             connections = connectionsList
                         }
@@ -468,15 +468,15 @@ namespace ValriVan.Components
                         var compiledData = new
                         {
                             exported_date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                            exported_file = Path.GetFileName(fileName),
-                            description = compiledEntry.description,
+                            source_file = Path.GetFileName(fileName),
+                            Description = compiledEntry.Description,
                             output = compiledEntry.output,
-                            creator = userInfo != null && !string.IsNullOrWhiteSpace(userInfo.FullName) ? userInfo.FullName : "Anonymous"
+                            User = userInfo != null && !string.IsNullOrWhiteSpace(userInfo.FullName) ? userInfo : null
                         };
                         allScripts.Add(compiledData);
                         
                         // Write updated compiled file
-                        string compiledJson = JsonConvert.SerializeObject(allScripts, Newtonsoft.Json.Formatting.Indented);
+                        string compiledJson = JsonConvert.SerializeObject(allScripts, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
                         File.WriteAllText(compiledFilePath, compiledJson);
                         exportStatus += $" Added to compiled library ({allScripts.Count} total scripts)";
                     }

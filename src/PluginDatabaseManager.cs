@@ -258,7 +258,7 @@ namespace ValriVan.Components
         {
             try
             {
-                const string url = $"https://huggingface.co/datasets/VelbeFen/wolf-community-scripts/raw/main/Plugin-Database.json";
+                string url = CompatibilityHelper.GetHuggingFaceUrl("https://huggingface.co/datasets/VelbeFen/wolf-community-scripts/raw/main/Plugin-Database.json");
 
                 // One client per call, disposed at the end of the using block.
                 using (var client = CompatibilityHelper.CreateHttpClient())
@@ -349,7 +349,7 @@ namespace ValriVan.Components
                     }
                 };
 
-                const string commitUrl = $"https://huggingface.co/api/datasets/VelbeFen/wolf-community-scripts/commit/main";
+                string commitUrl = CompatibilityHelper.GetHuggingFaceUrl("https://huggingface.co/api/datasets/VelbeFen/wolf-community-scripts/commit/main");
 
                 var requestContent = new StringContent(
                     JsonConvert.SerializeObject(commitPayload, Formatting.Indented),

@@ -74,7 +74,7 @@ namespace ValriVan.Components.Search
 
                 if (bestMatch != null)
                 {
-                    var result = new { out_1 = bestMatch.Output };
+                    var result = new { output = bestMatch.Output };
 
                     RhinoApp.WriteLine($"Wolf Search: Found AI match from {bestMatch.SourceFile} by {bestMatch.AuthorName}");
                     return JsonConvert.SerializeObject(result);
@@ -159,9 +159,9 @@ namespace ValriVan.Components.Search
                 var json = JsonConvert.SerializeObject(requestData);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                using (var client = ValriVan.Utils.CompatibilityHelper.CreateHttpClient())
+                using (var client = CompatibilityHelper.CreateHttpClient())
                 {
-                    var response = await client.PostAsync(HUGGING_FACE_API_URL, content);
+                    var response = await client.PostAsync(CompatibilityHelper.GetHuggingFaceUrl(HUGGING_FACE_API_URL), content);
 
                     if (!response.IsSuccessStatusCode)
                     {

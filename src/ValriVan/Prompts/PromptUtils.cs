@@ -66,6 +66,7 @@ namespace ValriVan.Prompts
         [JsonProperty("outputSettings")]
         public List<ParameterDataSettings> OutputSettings { get; set; } // List of output settings
         public Dictionary<string, object> ComponentState { get; set; } // Component state
+        public string Method { get; set; }
     }
 
     /// <summary>
