@@ -85,6 +85,7 @@ namespace ValriVan.Components
                     // Running off the UI thread keeps the canvas responsive; nothing is written to
                     // the output on this pass, and the result is collected in state 1.
                     task_Solution = Task.Run(() => _chat.StartChatBot(_prompt));
+                    OnPingDocument()?.ScheduleSolution(1, doc => ExpireSolution(false));
                     break;
 
                 case 1:

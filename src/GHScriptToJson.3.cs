@@ -6,8 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System.Net.Http;
 using Rhino;
-using Rhino.DocObjects;
-using Rhino.Commands;
 
 namespace ValriVan.Components
 {

@@ -8,7 +8,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
-using Rhino.UI;
 using Grasshopper.GUI.Canvas;
 using System.Reflection;
 

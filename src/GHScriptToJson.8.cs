@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Drawing;
 using Grasshopper.Kernel.Types;
-using Grasshopper.Kernel.Types.Transforms;
 using System.Reflection;
 using Grasshopper.Kernel.Special;
 using System.IO;

@@ -15,7 +15,6 @@ using Newtonsoft.Json;
 using Rhino;
 using System.Windows.Forms;
 using Grasshopper.Kernel.Types;
-using Grasshopper.Kernel.Parameters.Hints;
 
 namespace ValriVan.Components
 {

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Rhino;
-using Rhino.DocObjects;
 using Newtonsoft.Json;
 using ValriVan.Utils;
 

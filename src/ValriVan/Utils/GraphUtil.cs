@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 
 namespace ValriVan.Utils
 {
-    public static class GraphUtil
+    public static partial class GraphUtil
     {
         private static readonly Dictionary<int, IGH_DocumentObject> CreatedComponents = new Dictionary<int, IGH_DocumentObject>();
         private static readonly HashSet<int> InitializedComponents = new HashSet<int>();
