@@ -99,6 +99,16 @@ namespace Wolf.Tests
             throw new MissingFieldException(target.GetType().Name, name);
         }
 
+        public static void Set(object target, string name, object value)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (field != null) { field.SetValue(target, value); return; }
+            }
+            throw new MissingFieldException(target.GetType().Name, name);
+        }
+
         public static object Call(object target, string name, params object[] args)
         {
             var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)

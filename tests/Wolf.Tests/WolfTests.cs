@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Grasshopper;
+using Grasshopper.Kernel;
+using Newtonsoft.Json;
+using ValriVan.Components;
+using Xunit;
+
+namespace Wolf.Tests
+{
+    /// <summary>The Wolf component and its chat window.</summary>
+    public class WolfTests
+    {
+        private static readonly string Library = Path.Combine(Host.LibraryFolder, "compiled_scripts.json");
+
+        public WolfTests()
+        {
+            Host.NewEditor();
+            ChatForm.ClearPersistentHistory();
+            File.Delete(Path.Combine(Host.AppData, "Wolf", "user_info.json"));
+            if (Directory.Exists(Host.LibraryFolder)) Directory.Delete(Host.LibraryFolder, true);
+        }
+
+        private static ChatBotPopupComponent PlaceWolf()
+        {
+            var wolf = Host.Place(new ChatBotPopupComponent());
+            Assert.True(Host.Pump(3000, () => Chat.Window != null));
+            return wolf;
+        }
+
+        private static void WriteLibrary(string description)
+        {
+            Directory.CreateDirectory(Host.LibraryFolder);
+            var entry = new
+            {
+                Description = description,
+                source_file = "GH2JSON_test.json",
+                output = new { components = new[] { new { id = 1, type = "Panel", objectType = "Parameter", guid = "7f276436-c34e-4843-955c-e620c7c966f5", @params = new { Value = "hello" }, position = new { x = 0, y = 0 } } }, connections = new object[0] }
+            };
+            File.WriteAllText(Library, JsonConvert.SerializeObject(new[] { entry }));
+        }
+
+        [Fact]
+        public void PlacingOpensTheChatOnceAndTheMenuSelectsTheModel()
+        {
+            var wolf = PlaceWolf();
+            Host.Pump(1500);
+            Assert.Single(Application.OpenForms.OfType<ChatForm>());
+            Assert.Equal("No script created", Host.Output(wolf));
+            Assert.True(Chat.Says("Wolf: Hi User!"));
+
+            var menu = new ContextMenuStrip();
+            wolf.AppendMenuItems(menu);
+            var models = (ToolStripMenuItem)menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model");
+            Assert.True(((ToolStripMenuItem)models.DropDownItems[0]).Checked);
+            models.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "Alpha Wolf").PerformClick();
+            Assert.Equal("Alpha Wolf", wolf.Message);
+            menu = new ContextMenuStrip();
+            wolf.AppendMenuItems(menu);
+            var checkedModels = ((ToolStripMenuItem)menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model")).DropDownItems.OfType<ToolStripMenuItem>().Where(i => i.Checked);
+            Assert.Equal("Alpha Wolf", checkedModels.Single().Text);
+            Assert.Contains(menu.Items.OfType<ToolStripMenuItem>(), i => i.Text == "Reset Chat");
+
+            // Open Chat Window opens another window on the same conversation, in the chosen model
+            menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Open Chat Window").PerformClick();
+            Assert.Equal(2, Application.OpenForms.OfType<ChatForm>().Count());
+            Assert.Equal("Alpha Wolf", Host.Get(Chat.Window, "selectedModel"));
+            Assert.Single(Chat.Conversation());
+
+            // Test Plugin Database prints its findings on the command line
+            var console = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text.EndsWith("Test Plugin Database")).PerformClick();
+                Assert.True(Host.Pump(8000, () => console.ToString().Contains("TEST RESULT")), console.ToString());
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+        }
+
+        [Fact]
+        public void SavedDocumentKeepsTheModelAndRemovingClearsTheState()
+        {
+            var wolf = PlaceWolf();
+            var menu = new ContextMenuStrip();
+            wolf.AppendMenuItems(menu);
+            ((ToolStripMenuItem)menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model")).DropDownItems
+                .OfType<ToolStripMenuItem>().Single(i => i.Text == "Wolf Community").PerformClick();
+            var file = Path.Combine(Host.AppData, "wolf.ghx");
+            Host.Document.SaveToFile(file);
+
+            var reopened = GH_Document.LoadFromFile(file).Objects.OfType<ChatBotPopupComponent>().Single();
+            Assert.Equal("Wolf Community", Host.Get(reopened, "selectedModel"));
+
+            Host.Set(wolf, "latestJsonOutput", "{}");
+            Host.Document.RemoveObject(wolf, false);
+            Assert.Equal("", Host.Get(wolf, "latestJsonOutput"));
+            Assert.Equal(false, Host.Get(wolf, "_hasShownDialog"));
+        }
+
+        [Fact]
+        public void PromptIsCheckedInOrderBeforeTheLibraryIsSearched()
+        {
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Host.AppData, "Wolf")).FullName, "user_info.json"), "{\"FullName\":\"Ada\"}");
+            PlaceWolf();
+            var chat = Chat.Window;
+            Assert.True(Chat.Says("Wolf: Hi Ada!"));
+
+            Chat.Send(chat, "please do a web search for stairs");
+            Assert.Contains("Online search feature is not yet available", Chat.Conversation().Last());
+            Assert.DoesNotContain(Chat.Conversation(), l => l.StartsWith("Ada:"));
+
+            Chat.Send(chat, "my stairs script has an error");
+            var support = Chat.Conversation().Last();
+            Assert.Contains("support team (support@help-site.example)", support);
+            Assert.Contains("https://www.linkedin.com/company/example-company/", support);
+            Assert.DoesNotContain("<", support);
+
+            Chat.Send(chat, "stairs");
+            Assert.Contains("Ada: stairs", Chat.Conversation());
+            Assert.Contains("Local scripts file not found", Chat.Conversation().Last());
+
+            WriteLibrary("What the script does: greets; inputs: none; outputs: a panel");
+            Chat.Send(chat, "stairs with railings");
+            Assert.True(Host.Pump(5000, () => Chat.Says("No matching scripts found")));
+
+            var canvas = Instances.ActiveCanvas;
+            Instances.ActiveCanvas = null;
+            Chat.Send(chat, "stairs");
+            Instances.ActiveCanvas = canvas;
+            Assert.Contains("No active Grasshopper canvas", Chat.Conversation().Last());
+
+            ((ComboBox)Host.Get(chat, "modelSelector")).SelectedIndex = 2;
+            Assert.Contains("Alpha Wolf - AI-Powered Assistant", Chat.Conversation().Last());
+            Chat.Send(chat, "stairs");
+            Assert.Contains("coming soon", Chat.Conversation().Last());
+
+            ((ComboBox)Host.Get(chat, "modelSelector")).SelectedIndex = 1;
+            Assert.Contains("Accessing Wolf Community Global Library", Chat.Conversation().Last());
+            Chat.Send(chat, "greets a panel");
+            Assert.True(Host.Pump(5000, () => Chat.Says("Script created successfully")));
+            Assert.True(Chat.Says("Wolf Community access coming soon"));
+            Assert.Equal("My Library", Host.Get(chat, "selectedModel"));
+
+            // The conversation comes back when the window reopens
+            int count = Chat.Conversation().Count;
+            chat.Close();
+            new ChatForm(Host.Document.Objects.OfType<ChatBotPopupComponent>().Single()).Show();
+            Assert.Equal(count, Chat.Conversation().Count);
+        }
+
+        [Fact]
+        public void PrecisionFromTheGearDrivesTheNextSearch()
+        {
+            WriteLibrary("What the script does: adds numbers into a panel; inputs: sliders; outputs: a panel");
+            PlaceWolf();
+            var chat = Chat.Window;
+
+            // "adds numbers quickly" shares two of its three keywords (0.67): under the default 80%,
+            // and too few words for the semantic search's 30%
+            Chat.Send(chat, "adds numbers quickly");
+            Assert.True(Host.Pump(5000, () => Chat.Says("No matching scripts found")));
+
+            SetPrecision(chat, 95, 60);
+            Assert.Equal(0.6, (double)Host.Get(chat, "keywordPrecision"), 3);
+            Assert.True(Chat.Says("Keyword Search: 60"));
+            ChatForm.ClearPersistentHistory();
+            Chat.Send(chat, "adds numbers quickly");
+            Assert.True(Host.Pump(5000, () => Chat.Says("Script created successfully")));
+            Assert.True(Chat.Says("Found scripts using keyword search"));
+
+            ChatForm.ClearPersistentHistory();
+            Chat.Send(chat, "numbers quickly");
+            Assert.True(Host.Pump(5000, () => Chat.Says("No matching scripts found")));
+
+            SetPrecision(chat, 5, 60);
+            ChatForm.ClearPersistentHistory();
+            Chat.Send(chat, "numbers quickly");
+            Assert.True(Host.Pump(5000, () => Chat.Says("Script created successfully")), string.Join("\n", Chat.Conversation()));
+            Assert.True(Chat.Says("trying AI semantic search"));
+        }
+
+        private static void SetPrecision(ChatForm chat, int search, int keyword)
+        {
+            Host.Answer<SearchSettingsForm>(form =>
+            {
+                ((NumericUpDown)Host.Get(form, "keywordInput")).Value = keyword;
+                ((NumericUpDown)Host.Get(form, "searchInput")).Value = search;
+                form.AcceptButton.PerformClick();
+            });
+            ((Button)Host.Get(chat, "settingsButton")).PerformClick();
+        }
+    }
+}
