@@ -1,0 +1,61 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Grasshopper.Kernel;
+using ValriVan.Components;
+using Xunit;
+
+namespace Wolf.Tests
+{
+    public class UserInfoTests
+    {
+        private static readonly string File_ = Path.Combine(Host.AppData, "Wolf", "user_info.json");
+
+        public UserInfoTests()
+        {
+            Host.NewEditor();
+            File.Delete(File_);
+        }
+
+        private static void CloseMessageBox() => Host.Answer<Form>(box => box.Close(), "MessageBoxForm");
+
+        private static void ClickMenu(IGH_DocumentObject obj, string text)
+        {
+            var menu = new ContextMenuStrip();
+            obj.AppendMenuItems(menu);
+            menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text).PerformClick();
+        }
+
+        [Fact]
+        public void PlacingOpensTheFormWhoseSaveIsTheOutputUntilCleared()
+        {
+            Host.Answer<UserInfoForm>(form =>
+            {
+                ((TextBox)Host.Get(form, "fullNameTextBox")).Text = "Ada Lovelace";
+                ((TextBox)Host.Get(form, "emailTextBox")).Text = "ada@mail.example";
+                ((Button)Host.Get(form, "okButton")).PerformClick();
+            });
+            var info = Host.Place(new UserInfoComponent());
+            Assert.True(Host.Pump(3000, () => File.Exists(File_)));
+            Host.Pump(100);
+            Assert.Contains("\"FullName\": \"Ada Lovelace\"", Host.Output(info));
+            Assert.Equal("ada@mail.example", UserInfoComponent.GetCurrentUserInfo().Email);
+
+            // A saved document keeps the flags and the record
+            var chunk = new GH_IO.Serialization.GH_Chunk("UserInfo");
+            info.Write(chunk);
+            var reloaded = new UserInfoComponent();
+            reloaded.Read(chunk);
+            Assert.Equal(true, Host.Get(reloaded, "_hasUserInfo"));
+            Assert.Equal("Ada Lovelace", ((UserInfo)Host.Get(reloaded, "_cachedUserInfo")).FullName);
+
+            CloseMessageBox();
+            ClickMenu(info, "View Current Info");
+            CloseMessageBox();
+            ClickMenu(info, "Clear User Info");
+            Assert.False(File.Exists(File_));
+            Assert.Equal("{}", Host.Output(info));
+            Assert.Null(UserInfoComponent.GetCurrentUserInfo());
+        }
+    }
+}
