@@ -107,14 +107,13 @@ namespace ValriVan.Components.Search
                 // Only use cache if file hasn't changed
                 if (_cachedEmbeddings != null && fileInfo.LastWriteTime <= _lastCacheUpdate)
                 {
-                    // Check if cache contains the user prompt, if not, add it
-                    if (!_cachedEmbeddings.ContainsKey(userPrompt))
+                    // Add what the cache lacks: the user prompt, and scripts an earlier author filter left out;
+                    // when the API fails, null sends the caller to keyword search
+                    foreach (var text in scripts.Select(s => s.Description).Append(userPrompt).Where(t => !_cachedEmbeddings.ContainsKey(t)).ToList())
                     {
-                        var promptEmbedding = await GetSingleEmbedding(userPrompt);
-                        if (promptEmbedding != null)
-                        {
-                            _cachedEmbeddings[userPrompt] = promptEmbedding;
-                        }
+                        var embedding = await GetSingleEmbedding(text);
+                        if (embedding == null) return null;
+                        _cachedEmbeddings[text] = embedding;
                     }
                     return _cachedEmbeddings;
                 }

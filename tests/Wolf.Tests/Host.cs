@@ -8,6 +8,7 @@ using Grasshopper;
 using Grasshopper.GUI;
 using Grasshopper.Kernel;
 using ValriVan;
+using ValriVan.Components.Search;
 using WolfServices;
 using Xunit;
 
@@ -48,6 +49,14 @@ namespace Wolf.Tests
             editor.Show();
             Pump(50);
             return editor;
+        }
+
+        /// <summary>An empty script library, with no search remembering an earlier one.</summary>
+        public static void ClearLibrary()
+        {
+            if (Directory.Exists(LibraryFolder)) Directory.Delete(LibraryFolder, true);
+            HuggingFaceSearchEngine.ClearCache();
+            typeof(ScriptSearchEngine).GetField("_cachedScripts", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         public static GH_Document Document => Instances.ActiveCanvas.Document;

@@ -13,20 +13,6 @@ using Xunit;
 
 namespace Wolf.Tests
 {
-    /// <summary>A component of a third-party plug-in: this test assembly is not a built-in one.</summary>
-    public class ThirdPartyComponent : GH_Component
-    {
-        public ThirdPartyComponent() : base("Third Party", "TP", "A third-party component", "Tests", "Rules") { }
-
-        public override Guid ComponentGuid => new Guid("6C1D2E3F-4A5B-4C6D-8E7F-901A2B3C4D5E");
-
-        protected override void RegisterInputParams(GH_InputParamManager pManager) { }
-
-        protected override void RegisterOutputParams(GH_OutputParamManager pManager) { }
-
-        protected override void SolveInstance(IGH_DataAccess DA) { }
-    }
-
     public class PluginDatabaseTests
     {
         private static readonly string DatasetFile = Path.Combine(Host.Services.DataFolder, "VelbeFen", "wolf-community-scripts", "Plugin-Database.json");
@@ -43,15 +29,16 @@ namespace Wolf.Tests
         }
 
         [Fact]
-        public async Task SubmitAddsThirdPartyComponentsAndUploadsTheWholeMap()
+        public void SubmitAddsThirdPartyComponentsAndUploadsTheWholeMap()
         {
             Write(DatasetFile, ("seed-guid", "Seeded Tools"));
-            var component = new ThirdPartyComponent();
+            // AddNumbers comes from the test plug-in; the others from the host and from Wolf
+            var component = new AddNumbers();
 
-            await PluginDatabaseManager.SubmitPluginDataAsync(new List<IGH_DocumentObject>
+            Wait(PluginDatabaseManager.SubmitPluginDataAsync(new List<IGH_DocumentObject>
             {
-                component, new ThirdPartyComponent(), new GH_NumberSlider(), new GH_Panel(), new UserInfoComponent()
-            });
+                component, new AddNumbers(), new GH_NumberSlider(), new GH_Panel(), new UserInfoComponent()
+            }));
 
             var expected = new[] { "seed-guid=Seeded Tools", component.ComponentGuid + "=ThirdPartyTests" }.OrderBy(s => s);
             Assert.Equal(expected, Read(DatasetFile));
@@ -59,18 +46,18 @@ namespace Wolf.Tests
         }
 
         [Fact]
-        public async Task PluginsByGuidsAreSortedThirdPartyNames()
+        public void PluginsByGuidsAreSortedThirdPartyNames()
         {
             Write(DatasetFile, ("g-zebra", "Zebra Tools"), ("g-alpha", "Alpha Kit"), ("g-alpha-2", "Alpha Kit"),
                 ("g-params", "Grasshopper Params"), ("g-wolf", "Wolf"));
 
-            var names = await PluginDatabaseManager.GetPluginsByGuidsAsync(new List<string> { "g-zebra", "g-alpha", "g-alpha-2", "g-params", "g-wolf", "g-unknown" });
+            var names = Wait(PluginDatabaseManager.GetPluginsByGuidsAsync(new List<string> { "g-zebra", "g-alpha", "g-alpha-2", "g-params", "g-wolf", "g-unknown" }));
 
             Assert.Equal(new[] { "Alpha Kit", "Zebra Tools" }, names);
         }
 
         [Fact]
-        public async Task PluginsByGuidsComeFromTheLocalCacheWhenOffline()
+        public void PluginsByGuidsComeFromTheLocalCacheWhenOffline()
         {
             Assert.Equal(CacheFile, Field("_cacheFilePath").GetValue(null));
             Write(DatasetFile, ("g-online", "Online Kit"));
@@ -80,12 +67,21 @@ namespace Wolf.Tests
             Environment.SetEnvironmentVariable("WOLF_HF_URL", "http://127.0.0.1:" + StubServer.FreePort());
             try
             {
-                Assert.Equal(new[] { "Cached Kit" }, await PluginDatabaseManager.GetPluginsByGuidsAsync(new List<string> { "g-online", "g-cached" }));
+                Assert.Equal(new[] { "Cached Kit" }, Wait(PluginDatabaseManager.GetPluginsByGuidsAsync(new List<string> { "g-online", "g-cached" })));
             }
             finally
             {
                 Environment.SetEnvironmentVariable("WOLF_HF_URL", url);
             }
+        }
+
+        /// <summary>Waits for the task, keeping this thread's message loop running.</summary>
+        private static void Wait(Task task) => Assert.True(Host.Pump(40000, () => task.IsCompleted));
+
+        private static T Wait<T>(Task<T> task)
+        {
+            Wait((Task)task);
+            return task.Result;
         }
 
         private static FieldInfo Field(string name) => typeof(PluginDatabaseManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);

@@ -57,36 +57,36 @@ namespace Wolf.Tests
         // an AI precision of 0.99 never matches, so a find there comes from the keyword search.
 
         [Fact]
-        public async Task SemanticSearchMatchesByEmbeddingsAndFallsBackToKeywords()
+        public void SemanticSearchMatchesByEmbeddingsAndFallsBackToKeywords()
         {
-            Assert.Equal("alice-stair", Found(await HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column", 0.4, 1.01)));
-            Assert.Equal("none", Found(await HuggingFaceSearchEngine.SearchScriptsAsync("render a photorealistic teapot", 0.4, 0.25)));
+            Assert.Equal("alice-stair", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column", 0.4, 1.01))));
+            Assert.Equal("none", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("render a photorealistic teapot", 0.4, 0.25))));
 
             HuggingFaceSearchEngine.ClearCache();
-            Assert.Equal("alice-stair", Found(await Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column", 0.99, 0.25))));
+            Assert.Equal("alice-stair", Found(Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column", 0.99, 0.25))));
         }
 
         [Fact]
-        public async Task SemanticSearchCachesEmbeddingsUntilCleared()
+        public void SemanticSearchCachesEmbeddingsUntilCleared()
         {
             const string prompt = "spiral staircase around a column";
-            Assert.Equal("alice-stair", Found(await HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01)));
-            Assert.Equal("alice-stair", Found(await Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
+            Assert.Equal("alice-stair", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
+            Assert.Equal("alice-stair", Found(Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
 
             HuggingFaceSearchEngine.ClearCache();
-            Assert.Equal("none", Found(await Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
+            Assert.Equal("none", Found(Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
 
             // A new prompt the service cannot embed still falls back to keywords with a warm cache
-            Assert.Equal("alice-stair", Found(await HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01)));
-            Assert.Equal("bruno-circles", Found(await Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync("curve segments circles", 0.99, 0.25))));
+            Assert.Equal("alice-stair", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
+            Assert.Equal("bruno-circles", Found(Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync("curve segments circles", 0.99, 0.25))));
         }
 
         [Fact]
-        public async Task SemanticSearchByAuthorLeavesOtherAuthorsSearchable()
+        public void SemanticSearchByAuthorLeavesOtherAuthorsSearchable()
         {
-            Assert.Equal("alice-stair", Found(await HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column by Alise Martin", 0.4, 1.01)));
-            Assert.Equal("none", Found(await HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column by Carla Nunes", 0.4, 1.01)));
-            Assert.Equal("bruno-circles", Found(await HuggingFaceSearchEngine.SearchScriptsAsync("divides a curve into equal segments", 0.4, 1.01)));
+            Assert.Equal("alice-stair", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column by Alise Martin", 0.4, 1.01))));
+            Assert.Equal("none", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column by Carla Nunes", 0.4, 1.01))));
+            Assert.Equal("bruno-circles", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("divides a curve into equal segments", 0.4, 1.01))));
         }
 
         private static JObject Output(string name) => new JObject
@@ -102,14 +102,21 @@ namespace Wolf.Tests
             return Scripts.Select(s => s.Name).FirstOrDefault(name => JToken.DeepEquals(JObject.Parse(result), new JObject { ["output"] = Output(name) })) ?? result;
         }
 
+        /// <summary>Waits for the search, keeping this thread's message loop running.</summary>
+        private static string Wait(Task<string> search)
+        {
+            Assert.True(Host.Pump(40000, () => search.IsCompleted));
+            return search.Result;
+        }
+
         /// <summary>Runs the search with the inference service unreachable.</summary>
-        private static async Task<string> Offline(Func<Task<string>> search)
+        private static string Offline(Func<Task<string>> search)
         {
             var url = Environment.GetEnvironmentVariable("WOLF_HF_URL");
             Environment.SetEnvironmentVariable("WOLF_HF_URL", "http://127.0.0.1:" + StubServer.FreePort());
             try
             {
-                return await search();
+                return Wait(search());
             }
             finally
             {

@@ -15,7 +15,7 @@ namespace Wolf.Tests
         public WolfPackTests()
         {
             Host.NewEditor();
-            if (Directory.Exists(Host.LibraryFolder)) Directory.Delete(Host.LibraryFolder, true);
+            Host.ClearLibrary();
         }
 
         private static GH_NumberSlider Slider(decimal value, float x, float y)

@@ -20,7 +20,7 @@ namespace Wolf.Tests
             Host.NewEditor();
             ChatForm.ClearPersistentHistory();
             File.Delete(Path.Combine(Host.AppData, "Wolf", "user_info.json"));
-            if (Directory.Exists(Host.LibraryFolder)) Directory.Delete(Host.LibraryFolder, true);
+            Host.ClearLibrary();
         }
 
         private static ChatBotPopupComponent PlaceWolf()
