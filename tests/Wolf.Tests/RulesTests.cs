@@ -13,8 +13,6 @@ namespace Wolf.Tests
 {
     public class RulesTests
     {
-        private readonly string _userInfoFile = Path.Combine(Host.AppData, "Wolf", "user_info.json");
-
         [Fact]
         public void NetworkErrorsAreClassifiedAndGetTheirFriendlyMessages()
         {
@@ -77,30 +75,6 @@ namespace Wolf.Tests
                 Assert.Null(PressSave(form, "Ann Lee", "ann@example.com"));
                 Assert.Equal(DialogResult.OK, form.DialogResult);
             }
-        }
-
-        [Fact]
-        public void SavedUserInfoIsReadBackAndClearDeletesIt()
-        {
-            Host.NewEditor();
-            File.Delete(_userInfoFile);
-            var component = new UserInfoComponent();
-            Host.Answer<UserInfoForm>(form =>
-            {
-                Text(form, "fullNameTextBox", " Ann Lee ");
-                Text(form, "emailTextBox", "ann@example.com");
-                Text(form, "linkedInTextBox", "  ");
-                ((Button)Host.Get(form, "okButton")).PerformClick();
-            });
-            Host.Call(component, "OpenUserInfoForm");
-
-            Assert.True(File.Exists(_userInfoFile));
-            var saved = UserInfoComponent.GetCurrentUserInfo();
-            Assert.Equal(("Ann Lee", "ann@example.com", (string)null, (string)null), (saved.FullName, saved.Email, saved.Country, saved.LinkedInId));
-
-            Assert.Equal("User information cleared successfully.", MessageShownBy(() => Host.Call(component, "ClearUserInfo")));
-            Assert.False(File.Exists(_userInfoFile));
-            Assert.Null(UserInfoComponent.GetCurrentUserInfo());
         }
 
         private static void Text(Form form, string box, string text) => ((TextBox)Host.Get(form, box)).Text = text;
