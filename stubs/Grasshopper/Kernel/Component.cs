@@ -184,17 +184,17 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public class GH_InputParamManager
+        /// <summary>
+        /// Registers parameters on one side of a component.
+        /// </summary>
+        public abstract class GH_ParamManager
         {
-            private readonly GH_Component _owner;
+            private readonly Func<IGH_Param, int> _register;
 
-            internal GH_InputParamManager(GH_Component owner)
+            internal GH_ParamManager(Func<IGH_Param, int> register)
             {
-                _owner = owner;
+                _register = register;
             }
-
-            public IGH_Param this[int index] => _owner.Params.Input[index];
-            public int ParamCount => _owner.Params.Input.Count;
 
             public int AddParameter(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
             {
@@ -202,82 +202,41 @@ namespace Grasshopper.Kernel
                 param.NickName = nickname;
                 param.Description = description;
                 param.Access = access;
-                _owner.Params.RegisterInputParam(param);
-                return _owner.Params.Input.Count - 1;
-            }
-
-            private int AddWithDefault<G>(GH_PersistentParam<G> param, string name, string nickname, string description, GH_ParamAccess access, object value)
-                where G : class, IGH_Goo
-            {
-                int index = AddParameter(param, name, nickname, description, access);
-                param.SetPersistentData(value);
-                return index;
+                return _register(param);
             }
 
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 AddParameter(new Param_String(), name, nickname, description, access);
 
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) =>
-                AddWithDefault(new Param_String(), name, nickname, description, access, @default);
-
             public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 AddParameter(new Param_Boolean(), name, nickname, description, access);
 
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) =>
-                AddWithDefault(new Param_Boolean(), name, nickname, description, access, @default);
-
             public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 AddParameter(new Param_Number(), name, nickname, description, access);
-
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) =>
-                AddWithDefault(new Param_Number(), name, nickname, description, access, @default);
-
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_Integer(), name, nickname, description, access);
-
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) =>
-                AddWithDefault(new Param_Integer(), name, nickname, description, access, @default);
-
-            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_GenericObject(), name, nickname, description, access);
         }
 
-        public class GH_OutputParamManager
+        public class GH_InputParamManager : GH_ParamManager
         {
-            private readonly GH_Component _owner;
+            internal GH_InputParamManager(GH_Component owner)
+                : base(param => { owner.Params.RegisterInputParam(param); return owner.Params.Input.Count - 1; })
+            {
+            }
 
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default)
+            {
+                var param = new Param_Boolean();
+                int index = AddParameter(param, name, nickname, description, access);
+                param.SetPersistentData(@default);
+                return index;
+            }
+        }
+
+        public class GH_OutputParamManager : GH_ParamManager
+        {
             internal GH_OutputParamManager(GH_Component owner)
+                : base(param => { owner.Params.RegisterOutputParam(param); return owner.Params.Output.Count - 1; })
             {
-                _owner = owner;
             }
-
-            public IGH_Param this[int index] => _owner.Params.Output[index];
-            public int ParamCount => _owner.Params.Output.Count;
-
-            public int AddParameter(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
-            {
-                param.Name = name;
-                param.NickName = nickname;
-                param.Description = description;
-                param.Access = access;
-                _owner.Params.RegisterOutputParam(param);
-                return _owner.Params.Output.Count - 1;
-            }
-
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_String(), name, nickname, description, access);
-
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_Boolean(), name, nickname, description, access);
-
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_Number(), name, nickname, description, access);
-
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_Integer(), name, nickname, description, access);
-
-            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_GenericObject(), name, nickname, description, access);
         }
     }
 
