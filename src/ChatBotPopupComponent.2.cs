@@ -71,6 +71,8 @@ namespace ValriVan.Components
                 
                 // Store the JSON output to ensure it's preserved
                 latestJsonOutput = json;
+                // Status reads "Created" from the solution ProcessJson schedules below
+                ExpireSolution(false);
                 
                 // Access the active document
                 var doc = OnPingDocument();
