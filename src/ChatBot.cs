@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ValriVan.Utils;
 
 namespace Wolf.Management
 {
@@ -30,8 +31,10 @@ namespace Wolf.Management
                 messages = new[] { new { role = "user", content = prompt } }
             };
 
-            using (var client = new HttpClient { Timeout = TimeSpan.FromMinutes(2) })
+            using (var client = CompatibilityHelper.CreateHttpClient())
             {
+                // Long answers can take longer than the helper's default timeout
+                client.Timeout = TimeSpan.FromMinutes(2);
                 if (!string.IsNullOrEmpty(key))
                 {
                     client.DefaultRequestHeaders.Add("Authorization", "Bearer " + key);
