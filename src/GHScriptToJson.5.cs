@@ -516,7 +516,7 @@ namespace ValriVan.Components
                                 try { File.Delete(uploadFileName); } catch (Exception) { }
                             }
                             
-                            if (uploadResult.StartsWith("✅"))
+                            if (uploadResult.StartsWith("✅", StringComparison.Ordinal))
                             {
                                 if (userInfo != null && !string.IsNullOrWhiteSpace(userInfo.FullName))
                                 {

@@ -168,8 +168,7 @@ namespace ValriVan.Components
                 {
                     Text = "OK",
                     Location = new Point(300, 320),
-                    Size = new Size(80, 30),
-                    DialogResult = DialogResult.OK
+                    Size = new Size(80, 30)
                 };
                 okButton.Click += OkButton_Click;
 
@@ -199,8 +198,9 @@ namespace ValriVan.Components
                     string.IsNullOrWhiteSpace(outputsTextBox.Text))
                 {
                     MessageBox.Show("All fields must be filled out.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    DialogResult = DialogResult.None;
+                    return;
                 }
+                DialogResult = DialogResult.OK;
             }
 
             public string GetFormattedDescription()

@@ -634,8 +634,7 @@ namespace ValriVan.Components
             {
                 Text = "Save",
                 Location = new Point(280, y),
-                Size = new Size(80, 30),
-                DialogResult = DialogResult.OK
+                Size = new Size(80, 30)
             };
             okButton.Click += OkButton_Click;
 
@@ -662,8 +661,8 @@ namespace ValriVan.Components
         }
 
         /// <summary>
-        /// A button with DialogResult set closes the form after its Click handler runs, so each
-        /// failed check sets DialogResult back to None to keep the form open for correction.
+        /// Closes the form with OK only once every check has passed; a failed check leaves it open
+        /// for correction.
         /// </summary>
         private void OkButton_Click(object sender, EventArgs e)
         {
@@ -671,7 +670,6 @@ namespace ValriVan.Components
             if (string.IsNullOrWhiteSpace(fullNameTextBox.Text))
             {
                 MessageBox.Show("Full Name is required.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                DialogResult = DialogResult.None;
                 fullNameTextBox.Focus();
                 return;
             }
@@ -680,12 +678,12 @@ namespace ValriVan.Components
             if (!string.IsNullOrWhiteSpace(emailTextBox.Text) && !IsValidEmail(emailTextBox.Text))
             {
                 MessageBox.Show("Please enter a valid email address.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                DialogResult = DialogResult.None;
                 emailTextBox.Focus();
                 return;
             }
 
             // Note: LinkedIn ID and other fields are optional and can be left empty
+            DialogResult = DialogResult.OK;
         }
 
         /// <summary>

@@ -40,15 +40,23 @@ namespace Wolf.Tests
 
         public static string LibraryFolder => Path.Combine(AppData, "Grasshopper", "Libraries", "Wolf", "JsonLibrary");
 
-        /// <summary>A shown editor window with an empty document, the active one for the plug-in.</summary>
+        /// <summary>A shown editor window with an empty document, the active one for the plug-in, and nothing pending from an earlier one.</summary>
         public static GH_DocumentEditor NewEditor()
         {
+            if (Instances.ActiveCanvas?.Document != null) DropScheduled(Instances.ActiveCanvas.Document);
             foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var editor = new GH_DocumentEditor();
             editor.Show();
             Pump(50);
             return editor;
+        }
+
+        /// <summary>Drops what the document still has scheduled (a chat window's retried open, say), so that no later test sees it.</summary>
+        public static void DropScheduled(GH_Document document)
+        {
+            ((System.Collections.IList)Get(document, "_scheduled")).Clear();
+            ((System.Windows.Forms.Timer)Get(document, "_timer"))?.Stop();
         }
 
         /// <summary>An empty script library, with no search remembering an earlier one.</summary>

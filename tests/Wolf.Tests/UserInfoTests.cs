@@ -31,9 +31,16 @@ namespace Wolf.Tests
         {
             Host.Answer<UserInfoForm>(form =>
             {
+                // A failed check keeps the form open for the correction
                 ((TextBox)Host.Get(form, "fullNameTextBox")).Text = "Ada Lovelace";
-                ((TextBox)Host.Get(form, "emailTextBox")).Text = "ada@mail.example";
+                ((TextBox)Host.Get(form, "emailTextBox")).Text = "ada-at-example";
+                CloseMessageBox();
                 ((Button)Host.Get(form, "okButton")).PerformClick();
+                Host.Answer<UserInfoForm>(corrected =>
+                {
+                    ((TextBox)Host.Get(corrected, "emailTextBox")).Text = "ada@mail.example";
+                    ((Button)Host.Get(corrected, "okButton")).PerformClick();
+                });
             });
             var info = Host.Place(new UserInfoComponent());
             Assert.True(Host.Pump(3000, () => File.Exists(File_)));

@@ -42,7 +42,8 @@ namespace Wolf.Tests
             return objects;
         }
 
-        private static void Describe(string what, string inputs, string outputs)
+        /// <summary>Fills the description dialog and presses OK; with corrected, sets the outputs to it in the dialog still open and presses OK again.</summary>
+        private static void Describe(string what, string inputs, string outputs, string corrected = null)
         {
             Host.Answer<Form>(form =>
             {
@@ -50,6 +51,7 @@ namespace Wolf.Tests
                 ((TextBox)Host.Get(form, "inputsTextBox")).Text = inputs;
                 ((TextBox)Host.Get(form, "outputsTextBox")).Text = outputs;
                 ((Button)Host.Get(form, "okButton")).PerformClick();
+                if (corrected != null) Describe(what, inputs, corrected);
             }, "ScriptDescriptionForm");
         }
 
@@ -80,7 +82,7 @@ namespace Wolf.Tests
             var original = Script();
             Describe("adds two slider numbers into a panel", "two number sliders", "a panel with the sum");
             Flip(library, true);
-            Assert.True(Host.Pump(10000, () => Host.Output(pack)?.StartsWith("✅") == true), Host.Output(pack));
+            Assert.True(Host.Pump(10000, () => Host.Output(pack)?.StartsWith("✅", StringComparison.Ordinal) == true), Host.Output(pack));
             Assert.Contains("Wolf Community", Host.Output(pack));
 
             // The library entry, as the readers read it
@@ -146,10 +148,11 @@ namespace Wolf.Tests
             Flip(library, true);
             Assert.Equal("Export cancelled by user", Host.Output(pack));
 
-            // The description given is cached, and a saved document keeps it
-            Describe("sums", "sliders", "panel");
+            // After a failed check the dialog stays open; the description given is cached, and a saved document keeps it
+            Host.Answer<Form>(box => box.Close(), "MessageBoxForm");
+            Describe("sums", "sliders", "", "panel");
             pack.ExpireSolution(true);
-            Assert.True(Host.Pump(5000, () => Host.Output(pack)?.StartsWith("✅") == true), Host.Output(pack));
+            Assert.True(Host.Pump(5000, () => Host.Output(pack)?.StartsWith("✅", StringComparison.Ordinal) == true), Host.Output(pack));
 
             var chunk = new GH_IO.Serialization.GH_Chunk("Pack");
             pack.Write(chunk);

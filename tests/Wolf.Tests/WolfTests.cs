@@ -95,7 +95,9 @@ namespace Wolf.Tests
             var file = Path.Combine(Host.AppData, "wolf.ghx");
             Host.Document.SaveToFile(file);
 
-            var reopened = GH_Document.LoadFromFile(file).Objects.OfType<ChatBotPopupComponent>().Single();
+            var loaded = GH_Document.LoadFromFile(file);
+            Host.DropScheduled(loaded);
+            var reopened = loaded.Objects.OfType<ChatBotPopupComponent>().Single();
             Assert.Equal("Wolf Community", Host.Get(reopened, "selectedModel"));
 
             Host.Set(wolf, "latestJsonOutput", "{}");
