@@ -106,6 +106,9 @@ namespace Wolf.Tests
             timer.Start();
         }
 
+        /// <summary>Closes the next message box that opens.</summary>
+        public static void CloseMessageBox() => Answer<Form>(box => box.Close(), "MessageBoxForm");
+
         public static object Get(object target, string name)
         {
             for (var type = target.GetType(); type != null; type = type.BaseType)

@@ -17,8 +17,6 @@ namespace Wolf.Tests
             File.Delete(File_);
         }
 
-        private static void CloseMessageBox() => Host.Answer<Form>(box => box.Close(), "MessageBoxForm");
-
         private static void ClickMenu(IGH_DocumentObject obj, string text)
         {
             var menu = new ContextMenuStrip();
@@ -34,7 +32,7 @@ namespace Wolf.Tests
                 // A failed check keeps the form open for the correction
                 ((TextBox)Host.Get(form, "fullNameTextBox")).Text = "Ada Lovelace";
                 ((TextBox)Host.Get(form, "emailTextBox")).Text = "ada-at-example";
-                CloseMessageBox();
+                Host.CloseMessageBox();
                 ((Button)Host.Get(form, "okButton")).PerformClick();
                 Host.Answer<UserInfoForm>(corrected =>
                 {
@@ -56,9 +54,9 @@ namespace Wolf.Tests
             Assert.Equal(true, Host.Get(reloaded, "_hasUserInfo"));
             Assert.Equal("Ada Lovelace", ((UserInfo)Host.Get(reloaded, "_cachedUserInfo")).FullName);
 
-            CloseMessageBox();
+            Host.CloseMessageBox();
             ClickMenu(info, "View Current Info");
-            CloseMessageBox();
+            Host.CloseMessageBox();
             ClickMenu(info, "Clear User Info");
             Assert.False(File.Exists(File_));
             Assert.Equal("{}", Host.Output(info));

@@ -149,7 +149,7 @@ namespace Wolf.Tests
             Assert.Equal("Export cancelled by user", Host.Output(pack));
 
             // After a failed check the dialog stays open; the description given is cached, and a saved document keeps it
-            Host.Answer<Form>(box => box.Close(), "MessageBoxForm");
+            Host.CloseMessageBox();
             Describe("sums", "sliders", "", "panel");
             pack.ExpireSolution(true);
             Assert.True(Host.Pump(5000, () => Host.Output(pack)?.StartsWith("✅", StringComparison.Ordinal) == true), Host.Output(pack));
