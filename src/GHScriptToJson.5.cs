@@ -134,9 +134,11 @@ namespace ValriVan.Components
                 {
                     var prop = param.GetType().GetProperty(setting.Key, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                     
-                    if (prop != null && prop.CanWrite && prop.PropertyType == setting.Value.GetType())
+                    // Enum settings are captured as their names
+                    var value = prop != null && prop.PropertyType.IsEnum && setting.Value is string name ? Enum.Parse(prop.PropertyType, name) : setting.Value;
+                    if (prop != null && prop.CanWrite && prop.PropertyType == value.GetType())
                     {
-                        prop.SetValue(param, setting.Value);
+                        prop.SetValue(param, value);
                     }
                 }
                 catch {} // Property might not be writable or might throw exception
@@ -147,6 +149,14 @@ namespace ValriVan.Components
         {
             // Initialize plugin database manager
             PluginDatabaseManager.Initialize();
+
+            // The solve scheduled at the end of an export outputs its status
+            if (_exportStatus != null)
+            {
+                DA.SetData(0, _exportStatus);
+                _exportStatus = null;
+                return;
+            }
             
             bool my_library = false;
             bool contribute = true;
@@ -521,29 +531,29 @@ namespace ValriVan.Components
                                 if (userInfo != null && !string.IsNullOrWhiteSpace(userInfo.FullName))
                                 {
                                     progressForm.ShowSuccess($"✅ Successfully uploaded to Local Library and Wolf Community!\n\nThank you for your contribution, {userInfo.FullName}!\n\nYou've become part of the community. Whenever someone uses your script, it shows your ownership.");
-                                    DA.SetData(0, "✅ Successfully uploaded to Local Library and Wolf Community! Thank you for your contribution.");
+                                    _exportStatus = "✅ Successfully uploaded to Local Library and Wolf Community! Thank you for your contribution.";
                                 }
                                 else
                                 {
                                     progressForm.ShowSuccess($"✅ Successfully uploaded to Local Library and Wolf Community!\n\nYou've become part of the community. Whenever someone uses your script, it shows ownership.\n\nPlease fill information in UserInfo component for full attribution.");
-                                    DA.SetData(0, "✅ Successfully uploaded to Local Library and Wolf Community! Please fill information in UserInfo component.");
+                                    _exportStatus = "✅ Successfully uploaded to Local Library and Wolf Community! Please fill information in UserInfo component.";
                                 }
                             }
                             else if (uploadResult.Contains("No such host is known") || uploadResult.Contains("huggingface.co"))
                             {
                                 progressForm.ShowError($"❌ No internet connection detected.\n\nPlease turn on your internet to contribute to the Wolf Community.\n\nYour script was saved to Local Library successfully.");
-                                DA.SetData(0, "❌ No internet connection. Please turn on your internet to contribute to community. Script saved locally.");
+                                _exportStatus = "❌ No internet connection. Please turn on your internet to contribute to community. Script saved locally.";
                             }
                             else if (uploadResult.Contains("access a socket in a way forbidden") || uploadResult.Contains("access permissions"))
                             {
                                 progressForm.ShowError($"❌ Network access blocked by firewall.\n\nPlease turn off Windows Defender Firewall for Rhino to contribute to the Wolf Community.\n\nYour script was saved to Local Library successfully.");
-                                DA.SetData(0, "❌ Turn off Windows Defender Firewall for Rhino to contribute to community. Script saved locally.");
+                                _exportStatus = "❌ Turn off Windows Defender Firewall for Rhino to contribute to community. Script saved locally.";
                             }
                             else
                             {
                                 string errorMsg = uploadResult.Contains("❌") ? uploadResult.Substring(uploadResult.IndexOf("❌") + 2).Trim() : uploadResult;
                                 progressForm.ShowError($"❌ Upload error: {errorMsg}\n\nYour script was saved to Local Library successfully.");
-                                DA.SetData(0, $"❌ Upload error: {errorMsg}. Script saved locally.");
+                                _exportStatus = $"❌ Upload error: {errorMsg}. Script saved locally.";
                             }
                         }
                         catch (Exception uploadEx)
@@ -553,17 +563,17 @@ namespace ValriVan.Components
                             if (errorMsg.Contains("No such host is known") || errorMsg.Contains("huggingface.co"))
                             {
                                 progressForm.ShowError($"❌ No internet connection detected.\n\nPlease turn on your internet to contribute to the Wolf Community.\n\nYour script was saved to Local Library successfully.");
-                                DA.SetData(0, "❌ No internet connection. Please turn on your internet to contribute to community. Script saved locally.");
+                                _exportStatus = "❌ No internet connection. Please turn on your internet to contribute to community. Script saved locally.";
                             }
                             else if (errorMsg.Contains("access a socket in a way forbidden") || errorMsg.Contains("access permissions"))
                             {
                                 progressForm.ShowError($"❌ Network access blocked by firewall.\n\nPlease turn off Windows Defender Firewall for Rhino to contribute to the Wolf Community.\n\nYour script was saved to Local Library successfully.");
-                                DA.SetData(0, "❌ Turn off Windows Defender Firewall for Rhino to contribute to community. Script saved locally.");
+                                _exportStatus = "❌ Turn off Windows Defender Firewall for Rhino to contribute to community. Script saved locally.";
                             }
                             else
                             {
                                 progressForm.ShowError($"❌ Upload error: {errorMsg}\n\nYour script was saved to Local Library successfully.");
-                                DA.SetData(0, $"❌ Upload error: {errorMsg}. Script saved locally.");
+                                _exportStatus = $"❌ Upload error: {errorMsg}. Script saved locally.";
                             }
                         }
                         finally
@@ -578,7 +588,7 @@ namespace ValriVan.Components
                     else
                     {
                         progressForm.ShowSuccess("✅ Successfully saved to Local Library!\n\nScript is ready for use in your personal collection.");
-                        DA.SetData(0, "✅ Successfully saved to Local Library!");
+                        _exportStatus = "✅ Successfully saved to Local Library!";
                     }
                 }
             }
@@ -587,9 +597,10 @@ namespace ValriVan.Components
                 {
                     progressForm.ShowError("❌ Export failed: Error occurred"); 
                 }
-                DA.SetData(0, $"❌ Export failed: Error occurred");
+                _exportStatus = $"❌ Export failed: Error occurred";
                 RhinoApp.WriteLine($"Stack trace: Stack trace unavailable"); 
             }
+            OnPingDocument()?.ScheduleSolution(1, d => ExpireSolution(false));
         }
 
         private string GetGrasshopperLibraryFolder()

@@ -744,7 +744,7 @@ namespace ValriVan.Components
                 _initializedComponents.Add(addition.Id);
                 
                 // Schedule safe expiration - no context needed
-                Grasshopper.Instances.ActiveCanvas.Document.ScheduleSolution(5, delegate (GH_Document d)
+                doc.ScheduleSolution(5, delegate (GH_Document d)
                 { 
                     if (component is IGH_Component c) 
                     {
@@ -808,9 +808,9 @@ namespace ValriVan.Components
                 componentInput.ComputeData();
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Rhino.RhinoApp.WriteLine("Stack trace: Stack trace unavailable");
+                Rhino.RhinoApp.WriteLine($"Stack trace: {ex}");
             }
         }
         
@@ -1003,9 +1003,9 @@ namespace ValriVan.Components
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Rhino.RhinoApp.WriteLine("❌ Stack trace: Stack trace unavailable");
+                Rhino.RhinoApp.WriteLine($"❌ Stack trace: {ex}");
             }
             
             if (state.Count > 0)

@@ -24,6 +24,11 @@ namespace ValriVan.Components
         private string _cachedDescription = "";
         private bool _hasCachedSelection = false;
         private bool _hasCachedDescription = false;
+        /// <summary>
+        /// The status of an export whose awaited work has finished; the solve that started it has
+        /// already ended, so the solve scheduled after it outputs this.
+        /// </summary>
+        private string _exportStatus;
 
         public GHScriptToJson()
             : base("Wolf Pack", "Pack",

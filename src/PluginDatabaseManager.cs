@@ -12,6 +12,7 @@ using Grasshopper.Kernel;
 using Newtonsoft.Json;
 using Rhino;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -39,17 +40,18 @@ namespace ValriVan.Components
         private const string REPO_NAME = "wolf-community-scripts";
         /// <summary>
         /// Sent as a Bearer token in the Authorization header of both the download and the commit
-        /// request.
+        /// request; the user's own token, from the WOLF_HF_TOKEN setting.
         /// </summary>
-        private const string HF_TOKEN = "YOUR_HF_TOKEN";
+        private static readonly string HF_TOKEN = Environment.GetEnvironmentVariable("WOLF_HF_TOKEN");
         #endregion
 
         #region Private Fields
         /// <summary>
         /// Shared map keyed by GUID string, so each component maps to one plugin name; both loaders
-        /// clear it and refill it, while SubmitPluginDataAsync only adds keys.
+        /// clear it and refill it, while SubmitPluginDataAsync only adds keys. Concurrent, since the
+        /// background load that Initialize starts may still be filling it during a lookup.
         /// </summary>
-        private static Dictionary<string, string> _pluginDatabase = new Dictionary<string, string>();
+        private static ConcurrentDictionary<string, string> _pluginDatabase = new ConcurrentDictionary<string, string>();
         /// <summary>
         /// Set as soon as Initialize has queued the background load, not when the load finishes, so
         /// repeat calls return early even while the first download is still running.

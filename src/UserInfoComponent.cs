@@ -1,7 +1,7 @@
 /*
  * A Grasshopper component with no inputs and one text output that keeps a contributor record in a
  * JSON file under the roaming application-data folder, at Wolf/user_info.json. Each solve resets
- * the flags, re-reads that file into the cached record and outputs it as indented JSON, or "{}"
+ * the record flag, re-reads that file into the cached record and outputs it as indented JSON, or "{}"
  * when no usable record exists. A modal form edits and validates the record and saves it back to
  * the file. Context-menu entries open the form, delete the file or show the cached values.
  * Document save and load carry the flags and a compact copy of the record, and a static helper
@@ -51,9 +51,9 @@ namespace ValriVan.Components
         }
 
         /// <summary>
-        /// Keeps an existing cache but always resets both flags to false; it is called at the start
-        /// of Read, SolveInstance and AddedToDocument, so the flags are recomputed by what follows
-        /// each call.
+        /// Keeps an existing cache but always resets _hasUserInfo to false; it is called at the start
+        /// of Read, SolveInstance and AddedToDocument, so that flag is recomputed by what follows
+        /// each call. _hasShownDialog is left alone, so a component read from a document keeps it.
         /// </summary>
         private void InitializeUserInfo()
         {
@@ -63,7 +63,6 @@ namespace ValriVan.Components
                 _cachedUserInfo = new UserInfo();
             }
             _hasUserInfo = false;
-            _hasShownDialog = false;
         }
 
         #region Component Data Storage
@@ -167,7 +166,7 @@ namespace ValriVan.Components
         }
 
         /// <summary>
-        /// The file is the source of truth: flags are reset and LoadUserInfo overwrites the cache
+        /// The file is the source of truth: the record flag is reset and LoadUserInfo overwrites the cache
         /// from disk, so a record restored by Read is replaced, or cleared when the file is
         /// missing.
         /// </summary>
@@ -216,11 +215,11 @@ namespace ValriVan.Components
                 InitializeUserInfo();
                 
                 // Schedule the dialog to open after the component is fully added to the document
-                Grasshopper.Instances.ActiveCanvas.Document.ScheduleSolution(100, doc =>
+                document.ScheduleSolution(100, doc =>
                 {
-                    // The callback runs about 100 ms later with the scheduled solution;
-                    // InitializeUserInfo has just reset the flag, so the form opens once per add,
-                    // and setting the flag before opening blocks a second open from a later solve.
+                    // The callback runs about 100 ms later with the scheduled solution; the flag is
+                    // false only for a newly placed component, so the form opens once, and setting
+                    // the flag before opening blocks a second open from a later solve.
                     if (!_hasShownDialog)
                     {
                         _hasShownDialog = true;
@@ -278,7 +277,10 @@ namespace ValriVan.Components
             {
                 // ExpireSolution(true) reruns SolveInstance, which reads the just-written file and
                 // refreshes the output.
-                SaveUserInfo(form.GetUserInfo());
+                var userInfo = form.GetUserInfo();
+                // An edited record keeps the date it was first created
+                if (_cachedUserInfo != null) userInfo.CreatedDate = _cachedUserInfo.CreatedDate;
+                SaveUserInfo(userInfo);
                 
                 // Changes are already saved to user_info.json via SaveUserInfo()
                 ExpireSolution(true);
@@ -453,7 +455,7 @@ namespace ValriVan.Components
                     {
                         if (stream != null)
                         {
-                            return new System.Drawing.Bitmap(stream);
+                            using (var image = new System.Drawing.Bitmap(stream)) return new System.Drawing.Bitmap(image);
                         }
                     }
                 }

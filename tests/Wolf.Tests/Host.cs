@@ -92,8 +92,8 @@ namespace Wolf.Tests
             return until?.Invoke() ?? true;
         }
 
-        /// <summary>Answers the next form of type T that opens (a modal dialog included) with the action.</summary>
-        public static void Answer<T>(Action<T> answer, string typeName = null) where T : Form
+        /// <summary>Answers the next form of type T that opens (a modal dialog included) with the action; disposing the timer returned stops waiting.</summary>
+        public static System.Windows.Forms.Timer Answer<T>(Action<T> answer, string typeName = null) where T : Form
         {
             var timer = new System.Windows.Forms.Timer { Interval = 20 };
             timer.Tick += (s, e) =>
@@ -104,6 +104,7 @@ namespace Wolf.Tests
                 answer(form);
             };
             timer.Start();
+            return timer;
         }
 
         /// <summary>Closes the next message box that opens.</summary>

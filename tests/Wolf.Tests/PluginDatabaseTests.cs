@@ -21,7 +21,7 @@ namespace Wolf.Tests
         public PluginDatabaseTests()
         {
             // The manager keeps its map in static fields: start every test from an unloaded one
-            ((Dictionary<string, string>)Field("_pluginDatabase").GetValue(null)).Clear();
+            ((IDictionary<string, string>)Field("_pluginDatabase").GetValue(null)).Clear();
             Field("_lastSuccessfulLoad").SetValue(null, DateTime.MinValue);
             PluginDatabaseManager._isInitialized = false;
             File.Delete(DatasetFile);

@@ -53,6 +53,13 @@ namespace Wolf.Tests
             reloaded.Read(chunk);
             Assert.Equal(true, Host.Get(reloaded, "_hasUserInfo"));
             Assert.Equal("Ada Lovelace", ((UserInfo)Host.Get(reloaded, "_cachedUserInfo")).FullName);
+            var reopened = false;
+            using (Host.Answer<UserInfoForm>(form => { reopened = true; form.Close(); }))
+            {
+                Host.Place(reloaded, 300, 300);
+                Host.Pump(500);
+            }
+            Assert.False(reopened);
 
             Host.CloseMessageBox();
             ClickMenu(info, "View Current Info");

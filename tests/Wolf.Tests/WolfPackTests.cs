@@ -149,10 +149,13 @@ namespace Wolf.Tests
             Assert.Equal("Export cancelled by user", Host.Output(pack));
 
             // After a failed check the dialog stays open; the description given is cached, and a saved document keeps it
+            var status = Host.Place(new GH_Panel(), 1000, 400);
+            status.AddSource(pack.Params.Output[0]);
             Host.CloseMessageBox();
             Describe("sums", "sliders", "", "panel");
             pack.ExpireSolution(true);
             Assert.True(Host.Pump(5000, () => Host.Output(pack)?.StartsWith("✅", StringComparison.Ordinal) == true), Host.Output(pack));
+            Assert.Equal(Host.Output(pack), status.VolatileData.AllData(true).Single().ToString());
 
             var chunk = new GH_IO.Serialization.GH_Chunk("Pack");
             pack.Write(chunk);

@@ -17,9 +17,10 @@ namespace ValriVan.Utils
         /// </summary>
         private const string CONTRIBUTIONS_FOLDER = "contributions";
         /// <summary>
-        /// Sent as a Bearer token in the Authorization header of the commit request.
+        /// Sent as a Bearer token in the Authorization header of the commit request; the user's own
+        /// token, from the WOLF_HF_TOKEN setting.
         /// </summary>
-        private const string HF_TOKEN = "YOUR_HF_TOKEN";
+        private static readonly string HF_TOKEN = Environment.GetEnvironmentVariable("WOLF_HF_TOKEN");
         private const string COMMIT_URL = "https://huggingface.co/api/datasets/VelbeFen/wolf-community-scripts/commit/main";
 
         /// <summary>
