@@ -247,7 +247,7 @@ namespace ValriVan.Components
                     {
                         if (stream != null)
                         {
-                            return new Bitmap(stream);
+                            using (var image = new Bitmap(stream)) return new Bitmap(image);
                         }
                     }
                 }

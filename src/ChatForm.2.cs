@@ -195,7 +195,7 @@ namespace ValriVan.Components
                 if (collectedPlugins.Count > 0)
                 {
                     // Combine all plugins into one comma-separated string
-                    var result = string.Join(", ", collectedPlugins);
+                    var result = string.Join(", ", collectedPlugins.Distinct());
                     Rhino.RhinoApp.WriteLine("Collected plugins from script components: " + result);
                     return result;
                 }
@@ -318,7 +318,8 @@ namespace ValriVan.Components
                     {
                         foreach (var pluginsItem in pluginsOuterList)
                         {
-                            System.Collections.IEnumerable innerPluginsList = pluginsItem as System.Collections.IEnumerable;
+                            // Only a nested array is a list of plugins; a plugin object is one plugin
+                            System.Collections.IEnumerable innerPluginsList = pluginsItem as Newtonsoft.Json.Linq.JArray;
                             if (innerPluginsList != null)
                             {
                                 foreach (var innerPlugin in innerPluginsList)

@@ -45,7 +45,12 @@ namespace ValriVan.Components
                         }
                     }
 
-                    this.Region = new Region(GetRoundedRectPath(ClientRectangle, CornerRadius));
+                    var oldRegion = this.Region;
+                    using (GraphicsPath regionPath = GetRoundedRectPath(ClientRectangle, CornerRadius))
+                    {
+                        this.Region = new Region(regionPath);
+                    }
+                    oldRegion?.Dispose();
                 }
             }
 
@@ -216,6 +221,7 @@ namespace ValriVan.Components
                             BackColor = Color.Transparent
                         };
                         avatarPanel.Controls.Add(picBox);
+                        if (picBox.Image != logoBitmap) logoBitmap.Dispose();
                     }
                     else
                     {
@@ -290,7 +296,7 @@ namespace ValriVan.Components
                 {
                     if (stream != null)
                     {
-                        return new Bitmap(stream);
+                        using (var image = new Bitmap(stream)) return new Bitmap(image);
                     }
                 }
                 

@@ -426,6 +426,7 @@ namespace ValriVan.Components
                 // on culture).
                 AddChatMessage("System", $"✅ Search precision updated!\n• AI Search: {searchPrecision:P0} precision\n• Keyword Search: {keywordPrecision:P0} precision\n\nTry your search again!", true);
             }
+            settingsForm.Dispose();
         }
 
         /// <summary>
@@ -482,7 +483,8 @@ namespace ValriVan.Components
                 // Reset layout position
                 nextMessageY = 10;
 
-                // Clear and rebuild messages panel
+                // Clear and rebuild messages panel, releasing the old bubbles' window handles
+                foreach (var oldBubble in messagesPanel.Controls.Cast<Control>().ToList()) oldBubble.Dispose();
                 messagesPanel.Controls.Clear();
 
                 // Re-add all conversation messages
@@ -594,7 +596,9 @@ namespace ValriVan.Components
                 userPrompt.ToLower().Contains("web search"))
             {
 
-                // This path returns without echoing the prompt or clearing the input box.
+                // This path returns without echoing the prompt; the box is cleared so that the
+                // text box's own Enter handler, which runs after the form's, sends nothing again.
+                inputBox.Clear();
                 AddChatMessage("Wolf", "üåê Online search feature is not yet available in this version. For now, try using Wolf Community mode which provides access to pre-generated scripts from our community database, or describe your parametric design task and we'll create it for you.", true);
                 return;
             }

@@ -22,11 +22,12 @@ namespace ValriVan.Components.Search
                 return new SearchQuery { MainQuery = input };
 
             // Find the last occurrence of " by " (case insensitive)
-            string pattern = @"\s+by\s+([a-zA-Z\s]+)$";
+            string pattern = @"\s+by\s+([a-zA-Z\s]+?)$";
             // Needs whitespace before "by" and only letters and spaces after it up to the end:
             // "stair tool by John Smith" gives main query "stair tool" and filter "John Smith",
             // while "by J. Smith" fails on the period and the whole input stays the main query.
-            var match = Regex.Match(input, pattern, RegexOptions.IgnoreCase);
+            // Right to left with the shortest author clause, so the match starts at the last " by ".
+            var match = Regex.Match(input, pattern, RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
 
             if (match.Success)
             {

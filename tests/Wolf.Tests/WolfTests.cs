@@ -4,7 +4,10 @@ using System.Linq;
 using System.Windows.Forms;
 using Grasshopper;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Special;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using ValriVan.Components;
 using Xunit;
 
@@ -30,14 +33,16 @@ namespace Wolf.Tests
             return wolf;
         }
 
-        private static void WriteLibrary(string description)
+        private static void WriteLibrary(string description, params object[] components)
         {
             Directory.CreateDirectory(Host.LibraryFolder);
+            if (components.Length == 0)
+                components = new[] { new { id = 1, type = "Panel", objectType = "Parameter", guid = "7f276436-c34e-4843-955c-e620c7c966f5", @params = new { Value = "hello" }, position = new { x = 0, y = 0 } } };
             var entry = new
             {
                 Description = description,
                 source_file = "GH2JSON_test.json",
-                output = new { components = new[] { new { id = 1, type = "Panel", objectType = "Parameter", guid = "7f276436-c34e-4843-955c-e620c7c966f5", @params = new { Value = "hello" }, position = new { x = 0, y = 0 } } }, connections = new object[0] }
+                output = new { components, connections = new object[0] }
             };
             File.WriteAllText(Library, JsonConvert.SerializeObject(new[] { entry }));
         }
@@ -186,6 +191,36 @@ namespace Wolf.Tests
             Chat.Send(chat, "numbers quickly");
             Assert.True(Host.Pump(5000, () => Chat.Says("Script created successfully")), string.Join("\n", Chat.Conversation()));
             Assert.True(Chat.Says("trying AI semantic search"));
+        }
+
+        [Fact]
+        public void ScriptIsBuiltWithItsSavedValuesAndTheWindowKeepsUp()
+        {
+            WriteLibrary("What the script does: moves a point down; inputs: a slider; outputs: a point",
+                new { id = 1, type = "Number Slider", objectType = "Parameter", @params = new { Value = "-5" }, position = new { x = 0, y = 0 } },
+                new { id = 2, type = "Generic Data", objectType = "Parameter", position = new { x = 0, y = 80 }, outputSettings = new[] {
+                    new { parameterName = "Generic Data", persistentData = new { dataType = "GenericValues", value = (object)new { X = 1, Y = 2, Z = 3 } } } } },
+                new { id = 3, type = "Generic Data", objectType = "Parameter", position = new { x = 0, y = 160 }, outputSettings = new[] {
+                    new { parameterName = "Generic Data", persistentData = new { dataType = "GenericValues", value = (object)2.5 } } } });
+            PlaceWolf();
+            var chat = Chat.Window;
+            Chat.Send(chat, "moves a point down");
+            Assert.True(Host.Pump(5000, () => Chat.Says("Script created successfully")), string.Join("\n", Chat.Conversation()));
+            Host.Pump(500);
+            Assert.Equal(-5m, Host.Document.Objects.OfType<GH_NumberSlider>().Single().CurrentValue);
+            var data = Host.Document.Objects.OfType<Param_GenericObject>().Select(p => p.PersistentData.AllData(true).Single());
+            Assert.Equal(new[] { "GH_Point 1,2,3", "GH_Number 2.5" }, data.Select(d => d.GetType().Name + " " + d));
+
+            // A resize rebuilds the bubbles and releases the old ones
+            var bubble = ((Panel)Host.Get(chat, "messagesPanel")).Controls[0];
+            chat.Width += 40;
+            Assert.True(bubble.IsDisposed);
+
+            // A script's package may list its plug-ins as plain objects
+            var details = (System.Threading.Tasks.Task<string>)Host.Call(chat, "ExtractWolfCommunityScriptDetailsAsync",
+                JObject.Parse("{\"package\": {\"plugins\": [{\"name\": \"Ladybug\", \"author\": \"Mostapha\", \"version\": \"1.8\"}]}}"));
+            Assert.True(Host.Pump(5000, () => details.IsCompleted));
+            Assert.Equal("Ladybug — by Mostapha — v1.8", details.Result);
         }
 
         private static void SetPrecision(ChatForm chat, int search, int keyword)

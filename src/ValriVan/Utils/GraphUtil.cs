@@ -486,7 +486,7 @@ namespace ValriVan.Utils
                     int r = Convert.ToInt32(jObject["r"]);
                     int g = Convert.ToInt32(jObject["g"]);
                     int b = Convert.ToInt32(jObject["b"]);
-                    int a = Convert.ToInt32(jObject["a"]);
+                    int a = jObject["a"] != null ? Convert.ToInt32(jObject["a"]) : 255;
                     return System.Drawing.Color.FromArgb(a, r, g, b);
                 }
                 
@@ -2380,7 +2380,8 @@ namespace ValriVan.Utils
 
         private static bool IsNumericValue(object obj)
         {
-            return obj is int || obj is long || obj is float || obj is double || obj is decimal;
+            return obj is int || obj is long || obj is float || obj is double || obj is decimal ||
+                   obj is Newtonsoft.Json.Linq.JValue jValue && (jValue.Type == Newtonsoft.Json.Linq.JTokenType.Integer || jValue.Type == Newtonsoft.Json.Linq.JTokenType.Float);
         }
 
         /// <summary>
@@ -2390,6 +2391,9 @@ namespace ValriVan.Utils
         {
             try
             {
+                // A JSON object's properties are its keys
+                if (obj is Newtonsoft.Json.Linq.JObject jObject)
+                    return propertyNames.All(propName => jObject[propName] != null);
                 var objType = obj.GetType();
                 return propertyNames.All(propName => objType.GetProperty(propName) != null);
             }
@@ -2842,6 +2846,9 @@ namespace ValriVan.Utils
                                 decimalPlaces = 0; // No decimals for very large values
                             }
                             
+                            // A negative value gets a range that reaches down to it
+                            if (sliderValue < 0) slider.Slider.Minimum = (decimal)Math.Floor(sliderValue);
+
                             // Set appropriate decimal places
                             slider.Slider.DecimalPlaces = decimalPlaces;
                             
