@@ -148,6 +148,8 @@ namespace ValriVan.Components
                 Cursor = Cursors.IBeam,
                 Padding = new Padding(5)
             };
+            // The wrapped height, which Mono's auto-size does not give a label under MaximumSize
+            messageLabel.MinimumSize = new Size(0, messageLabel.GetPreferredSize(new Size(maxTextWidth, 0)).Height);
 
             var contextMenu = new ContextMenuStrip();
             var copyMenuItem = new ToolStripMenuItem("Copy");

@@ -121,6 +121,9 @@ namespace Wolf.Tests
 
             Chat.Send(chat, "please do a web search for stairs");
             Assert.Contains("Online search feature is not yet available", Chat.Conversation().Last());
+            var notice = ((Panel)Host.Get(chat, "messagesPanel")).Controls.Cast<Control>().Last().Controls.Cast<Control>()
+                .SelectMany(c => c.Controls.OfType<Label>()).First(l => l.Text.Contains("Online search"));
+            Assert.True(notice.Height >= notice.GetPreferredSize(new System.Drawing.Size(notice.MaximumSize.Width, 0)).Height, "the notice's wrapped lines are all shown");
             Assert.DoesNotContain(Chat.Conversation(), l => l.StartsWith("Ada:"));
 
             Chat.Send(chat, "my stairs script has an error");
