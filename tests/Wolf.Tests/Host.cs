@@ -92,6 +92,15 @@ namespace Wolf.Tests
             return until?.Invoke() ?? true;
         }
 
+        /// <summary>Waits for the task, keeping this thread's message loop running.</summary>
+        public static void Wait(System.Threading.Tasks.Task task) => Assert.True(Pump(40000, () => task.IsCompleted));
+
+        public static T Wait<T>(System.Threading.Tasks.Task<T> task)
+        {
+            Wait((System.Threading.Tasks.Task)task);
+            return task.Result;
+        }
+
         /// <summary>Answers the next form of type T that opens (a modal dialog included) with the action; disposing the timer returned stops waiting.</summary>
         public static System.Windows.Forms.Timer Answer<T>(Action<T> answer, string typeName = null) where T : Form
         {

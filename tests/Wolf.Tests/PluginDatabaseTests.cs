@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Newtonsoft.Json;
@@ -35,7 +34,7 @@ namespace Wolf.Tests
             // AddNumbers comes from the test plug-in; the others from the host and from Wolf
             var component = new AddNumbers();
 
-            Wait(PluginDatabaseManager.SubmitPluginDataAsync(new List<IGH_DocumentObject>
+            Host.Wait(PluginDatabaseManager.SubmitPluginDataAsync(new List<IGH_DocumentObject>
             {
                 component, new AddNumbers(), new GH_NumberSlider(), new GH_Panel(), new UserInfoComponent()
             }));
@@ -51,7 +50,7 @@ namespace Wolf.Tests
             Write(DatasetFile, ("g-zebra", "Zebra Tools"), ("g-alpha", "Alpha Kit"), ("g-alpha-2", "Alpha Kit"),
                 ("g-params", "Grasshopper Params"), ("g-wolf", "Wolf"));
 
-            var names = Wait(PluginDatabaseManager.GetPluginsByGuidsAsync(new List<string> { "g-zebra", "g-alpha", "g-alpha-2", "g-params", "g-wolf", "g-unknown" }));
+            var names = Host.Wait(PluginDatabaseManager.GetPluginsByGuidsAsync(new List<string> { "g-zebra", "g-alpha", "g-alpha-2", "g-params", "g-wolf", "g-unknown" }));
 
             Assert.Equal(new[] { "Alpha Kit", "Zebra Tools" }, names);
         }
@@ -67,21 +66,12 @@ namespace Wolf.Tests
             Environment.SetEnvironmentVariable("WOLF_HF_URL", "http://127.0.0.1:" + StubServer.FreePort());
             try
             {
-                Assert.Equal(new[] { "Cached Kit" }, Wait(PluginDatabaseManager.GetPluginsByGuidsAsync(new List<string> { "g-online", "g-cached" })));
+                Assert.Equal(new[] { "Cached Kit" }, Host.Wait(PluginDatabaseManager.GetPluginsByGuidsAsync(new List<string> { "g-online", "g-cached" })));
             }
             finally
             {
                 Environment.SetEnvironmentVariable("WOLF_HF_URL", url);
             }
-        }
-
-        /// <summary>Waits for the task, keeping this thread's message loop running.</summary>
-        private static void Wait(Task task) => Assert.True(Host.Pump(40000, () => task.IsCompleted));
-
-        private static T Wait<T>(Task<T> task)
-        {
-            Wait((Task)task);
-            return task.Result;
         }
 
         private static FieldInfo Field(string name) => typeof(PluginDatabaseManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);

@@ -59,8 +59,8 @@ namespace Wolf.Tests
         [Fact]
         public void SemanticSearchMatchesByEmbeddingsAndFallsBackToKeywords()
         {
-            Assert.Equal("alice-stair", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column", 0.4, 1.01))));
-            Assert.Equal("none", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("render a photorealistic teapot", 0.4, 0.25))));
+            Assert.Equal("alice-stair", Found(Host.Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column", 0.4, 1.01))));
+            Assert.Equal("none", Found(Host.Wait(HuggingFaceSearchEngine.SearchScriptsAsync("render a photorealistic teapot", 0.4, 0.25))));
 
             HuggingFaceSearchEngine.ClearCache();
             Assert.Equal("alice-stair", Found(Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column", 0.99, 0.25))));
@@ -70,23 +70,23 @@ namespace Wolf.Tests
         public void SemanticSearchCachesEmbeddingsUntilCleared()
         {
             const string prompt = "spiral staircase around a column";
-            Assert.Equal("alice-stair", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
+            Assert.Equal("alice-stair", Found(Host.Wait(HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
             Assert.Equal("alice-stair", Found(Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
 
             HuggingFaceSearchEngine.ClearCache();
             Assert.Equal("none", Found(Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
 
             // A new prompt the service cannot embed still falls back to keywords with a warm cache
-            Assert.Equal("alice-stair", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
+            Assert.Equal("alice-stair", Found(Host.Wait(HuggingFaceSearchEngine.SearchScriptsAsync(prompt, 0.4, 1.01))));
             Assert.Equal("bruno-circles", Found(Offline(() => HuggingFaceSearchEngine.SearchScriptsAsync("curve segments circles", 0.99, 0.25))));
         }
 
         [Fact]
         public void SemanticSearchByAuthorLeavesOtherAuthorsSearchable()
         {
-            Assert.Equal("alice-stair", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column by Alise Martin", 0.4, 1.01))));
-            Assert.Equal("none", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column by Carla Nunes", 0.4, 1.01))));
-            Assert.Equal("bruno-circles", Found(Wait(HuggingFaceSearchEngine.SearchScriptsAsync("divides a curve into equal segments", 0.4, 1.01))));
+            Assert.Equal("alice-stair", Found(Host.Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column by Alise Martin", 0.4, 1.01))));
+            Assert.Equal("none", Found(Host.Wait(HuggingFaceSearchEngine.SearchScriptsAsync("spiral staircase around a column by Carla Nunes", 0.4, 1.01))));
+            Assert.Equal("bruno-circles", Found(Host.Wait(HuggingFaceSearchEngine.SearchScriptsAsync("divides a curve into equal segments", 0.4, 1.01))));
         }
 
         private static JObject Output(string name) => new JObject
@@ -102,13 +102,6 @@ namespace Wolf.Tests
             return Scripts.Select(s => s.Name).FirstOrDefault(name => JToken.DeepEquals(JObject.Parse(result), new JObject { ["output"] = Output(name) })) ?? result;
         }
 
-        /// <summary>Waits for the search, keeping this thread's message loop running.</summary>
-        private static string Wait(Task<string> search)
-        {
-            Assert.True(Host.Pump(40000, () => search.IsCompleted));
-            return search.Result;
-        }
-
         /// <summary>Runs the search with the inference service unreachable.</summary>
         private static string Offline(Func<Task<string>> search)
         {
@@ -116,7 +109,7 @@ namespace Wolf.Tests
             Environment.SetEnvironmentVariable("WOLF_HF_URL", "http://127.0.0.1:" + StubServer.FreePort());
             try
             {
-                return Wait(search());
+                return Host.Wait(search());
             }
             finally
             {
