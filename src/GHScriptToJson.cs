@@ -18,6 +18,9 @@ using Grasshopper.Kernel.Types;
 
 namespace ValriVan.Components
 {
+    /// <summary>
+    /// Component to convert Grasshopper scripts to JSON format
+    /// </summary>
     public partial class GHScriptToJson : GH_Component
     {
         private List<IGH_DocumentObject> _cachedSelectedObjects = new List<IGH_DocumentObject>();
