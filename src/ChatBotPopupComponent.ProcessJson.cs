@@ -12,7 +12,6 @@ using Grasshopper;
 using GH_IO.Serialization;
 using System.Windows.Forms;
 using Panel = Grasshopper.Kernel.Special.GH_Panel;
-using GroupBox = Grasshopper.Kernel.Special.GH_GroupBox;
 using Control = System.Windows.Forms.Control;
 using Grasshopper.Kernel.Attributes;
 

@@ -22,8 +22,6 @@ using Rhino;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Rectangle = System.Drawing.Rectangle;
-using RhinoMath = Rhino.RhinoMath;
-using GHCanvasGroup = Grasshopper.Kernel.Special.GH_CanvasGroup;
 
 namespace ValriVan.Components
 {

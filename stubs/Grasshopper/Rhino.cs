@@ -21,14 +21,6 @@ namespace Rhino
             Console.WriteLine(string.Format(CultureInfo.CurrentCulture, format, args));
         }
     }
-
-    /// <summary>
-    /// Named by the plug-in through a using alias only.
-    /// </summary>
-    public static class RhinoMath
-    {
-        public const double UnsetValue = -1.23432101234321E+308;
-    }
 }
 
 namespace Rhino.Geometry

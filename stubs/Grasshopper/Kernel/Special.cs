@@ -178,14 +178,4 @@ namespace Grasshopper.Kernel.Special
             return true;
         }
     }
-
-    /// <summary>
-    /// Named by the plug-in through a using alias only.
-    /// </summary>
-    public class GH_GroupBox { }
-
-    /// <summary>
-    /// Named by the plug-in through a using alias only.
-    /// </summary>
-    public class GH_CanvasGroup { }
 }
