@@ -47,10 +47,8 @@ namespace ValriVan.Utils
                 WolfLogger.Component($"Attempting to add component: {addition.Name} with GUID: {addition.Guid}");
                 
                 // Add the new unique component - ALWAYS create new instance, never reuse
-                IGH_DocumentObject component = null;
-
                 // Create the base Grasshopper component
-                component = CreateBaseComponent(addition);
+                IGH_DocumentObject component = CreateBaseComponent(addition);
                 if (component == null)
                 {
                     WolfLogger.Component($"Error: Failed to emit component '{addition.Name}'.");
@@ -276,8 +274,7 @@ namespace ValriVan.Utils
                     try
                     {
                         // Handle color from LLM (could be JObject, Dictionary, or other format)
-                        var colorData = state["color"];
-                        System.Drawing.Color color = ParseColorData(colorData);
+                        System.Drawing.Color color = ParseColorData(state["color"]);
                         
                         if (color != System.Drawing.Color.Empty)
                         {
@@ -436,8 +433,7 @@ namespace ValriVan.Utils
                 
                 if (state.ContainsKey("swatchColour"))
                 {
-                    var colorData = state["swatchColour"];
-                    var color = ParseColorData(colorData);
+                    var color = ParseColorData(state["swatchColour"]);
                     
                     if (color != Color.Empty)
                     {
@@ -555,7 +551,7 @@ namespace ValriVan.Utils
                     case "Stream Combine":
                     case "Combine":
                         WolfLogger.Component($"✅ FOUND: Configuring Entwin component");
-                        ConfigureEntwinComponent(component, addition);
+                        ConfigureEntwineComponent(component, addition);
                         break;
                     case "Expression":
                         ConfigureExpressionComponent(component, addition);
@@ -793,7 +789,7 @@ namespace ValriVan.Utils
         /// <summary>
         /// Configures the Entwin component to have the specified number of inputs.
         /// </summary>
-        private static void ConfigureEntwinComponent(IGH_Component component, Addition addition)
+        private static void ConfigureEntwineComponent(IGH_Component component, Addition addition)
         {
             try
             {
@@ -808,7 +804,7 @@ namespace ValriVan.Utils
                     // Need to add inputs
                     for (int i = 0; i < targetInputs - currentInputs; i++)
                     {
-                        AddEntwinInput(component);
+                        AddEntwineInput(component);
                     }
                 }
                 else if (targetInputs < currentInputs)
@@ -816,7 +812,7 @@ namespace ValriVan.Utils
                     // Need to remove inputs (minimum 2)
                     for (int i = 0; i < Math.Min(currentInputs - targetInputs, currentInputs - 2); i++)
                     {
-                        RemoveEntwinInput(component);
+                        RemoveEntwineInput(component);
                     }
                 }
             }
@@ -1056,8 +1052,7 @@ namespace ValriVan.Utils
                 // Fallback: manually create a number param with letter name
                 var param = new Param_Number();
                 
-                int paramCount = component.Params.Input.Count;
-                char letter = (char)('A' + paramCount);
+                char letter = (char)('A' + component.Params.Input.Count);
                 param.Name = letter.ToString();
                 param.NickName = letter.ToString();
                 param.Description = $"Input {letter}";
@@ -1351,7 +1346,7 @@ namespace ValriVan.Utils
         /// <summary>
         /// Adds an input (branch) to the Entwin component.
         /// </summary>
-        private static bool AddEntwinInput(IGH_Component component)
+        private static bool AddEntwineInput(IGH_Component component)
         {
             try
             {
@@ -1423,7 +1418,7 @@ namespace ValriVan.Utils
         /// <summary>
         /// Removes an input (branch) from the Entwin component.
         /// </summary>
-        private static bool RemoveEntwinInput(IGH_Component component)
+        private static bool RemoveEntwineInput(IGH_Component component)
         {
             try
             {
@@ -1485,8 +1480,7 @@ namespace ValriVan.Utils
                 // Apply input parameter settings for components with inputs
                 if (addition.InputSettings != null && component is IGH_Component inputComponent)
                 {
-                    var allInputParams = inputComponent.Params.Input.ToList();
-                    ApplySettingsToParameters(allInputParams, addition.InputSettings, "Input");
+                    ApplySettingsToParameters(inputComponent.Params.Input.ToList(), addition.InputSettings, "Input");
                 }
 
                 // Apply output parameter settings for components with outputs
@@ -1494,8 +1488,7 @@ namespace ValriVan.Utils
                 {
                     if (component is IGH_Component outputComponent)
                     {
-                        var allOutputParams = outputComponent.Params.Output.ToList();
-                        ApplySettingsToParameters(allOutputParams, addition.OutputSettings, "Output");
+                        ApplySettingsToParameters(outputComponent.Params.Output.ToList(), addition.OutputSettings, "Output");
                     }
                     else if (component is IGH_Param singleParam)
                     {
@@ -1556,8 +1549,7 @@ namespace ValriVan.Utils
                     // 3. Apply expression ONLY to slider/expression parameters
                     if (setting.hasExpression && !string.IsNullOrEmpty(setting.expressionContent))
                     {
-                        bool expressionApplied = TryApplyExpression(targetParam, setting.expressionContent);
-                        if (expressionApplied)
+                        if (TryApplyExpression(targetParam, setting.expressionContent))
                         {
                             WolfLogger.Component($"  ✅ Applied Expression: '{setting.expressionContent}' to {targetParam.Name}");
                         }
@@ -1937,8 +1929,7 @@ namespace ValriVan.Utils
                 }
                 else
                 {
-                    string stringValue = ConvertToString(value);
-                    stringParam.SetPersistentData(new GH_String(stringValue));
+                    stringParam.SetPersistentData(new GH_String(ConvertToString(value)));
                 }
             }
         }
@@ -2350,16 +2341,14 @@ namespace ValriVan.Utils
         {
             if (obj == null) return false;
             
-            string typeName = obj.ToString().ToLower();
-            return HasProperties(obj, "X", "Y", "Z") || typeName.Contains("point");
+            return HasProperties(obj, "X", "Y", "Z") || obj.ToString().ToLower().Contains("point");
         }
 
         private static bool IsVectorLikeObject(object obj)
         {
             if (obj == null) return false;
             
-            string typeName = obj.ToString().ToLower();
-            return HasProperties(obj, "X", "Y", "Z") || typeName.Contains("vector");
+            return HasProperties(obj, "X", "Y", "Z") || obj.ToString().ToLower().Contains("vector");
         }
 
         private static bool IsPlaneLikeObject(object obj)
@@ -2646,11 +2635,11 @@ namespace ValriVan.Utils
                 {
                     var parts = str.Split(',');
                     if (parts.Length == 3 &&
-                        double.TryParse(parts[0].Trim(), out double ex) &&
-                        double.TryParse(parts[1].Trim(), out double ey) &&
-                        double.TryParse(parts[2].Trim(), out double ez))
+                        double.TryParse(parts[0].Trim(), out double x) &&
+                        double.TryParse(parts[1].Trim(), out double y) &&
+                        double.TryParse(parts[2].Trim(), out double z))
                     {
-                        return new Vector3d(ex, ey, ez);
+                        return new Vector3d(x, y, z);
                     }
                 }
                 
@@ -3005,8 +2994,7 @@ namespace ValriVan.Utils
             if (docObj is IGH_Component component)
             {
                 var parameters = isInput ? component.Params.Input : component.Params.Output;
-                var param = parameters.FirstOrDefault(p => p.Name.Equals(paramName, StringComparison.OrdinalIgnoreCase));
-                return param;
+                return parameters.FirstOrDefault(p => p.Name.Equals(paramName, StringComparison.OrdinalIgnoreCase));
             }
 
             // If the object is already an IGH_Param, return it directly
