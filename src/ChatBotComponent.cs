@@ -62,7 +62,7 @@ namespace ValriVan.Components
         ChatBotForm _chat;
         ChatBot _bot = new ChatBot();
 
-        System.Threading.Tasks.Task<string>? task_Solution = null;
+        System.Threading.Tasks.Task<string>? _solutionTask = null;
         /// <summary>
         /// 0 means idle and waiting for a prompt; 1 means a task is in flight and each solve polls
         /// it.
@@ -84,7 +84,7 @@ namespace ValriVan.Components
                     state = 1;
                     // Running off the UI thread keeps the canvas responsive; nothing is written to
                     // the output on this pass, and the result is collected in state 1.
-                    task_Solution = Task.Run(() => _chat.StartChatBot(_prompt));
+                    _solutionTask = Task.Run(() => _chat.StartChatBot(_prompt));
                     OnPingDocument()?.ScheduleSolution(1, doc => ExpireSolution(false));
                     break;
 
@@ -92,7 +92,7 @@ namespace ValriVan.Components
 
                     // A null task in state 1 is handled like an unfinished one, so polling
                     // continues.
-                    if (task_Solution == null || !task_Solution.IsCompleted)
+                    if (_solutionTask == null || !_solutionTask.IsCompleted)
                     {
                         // even if the task is not complete, we need to tell GH to update the component instance
                         OnPingDocument()?.ScheduleSolution(1, doc => ExpireSolution(false));
@@ -101,7 +101,7 @@ namespace ValriVan.Components
                     {
                         // Exception is set only for a faulted task, and reading Result would then
                         // rethrow, so this branch returns before reaching it.
-                        if (task_Solution.Exception != null)
+                        if (_solutionTask.Exception != null)
                         {
                             Instances.RedrawCanvas();
                             Instances.ActiveCanvas.Document.ScheduleSolution(1);
@@ -110,7 +110,7 @@ namespace ValriVan.Components
                             return;
                         }
 
-                        DA.SetData(0, task_Solution.Result);
+                        DA.SetData(0, _solutionTask.Result);
                         state = 0;
                     }
 

@@ -34,8 +34,8 @@ namespace ValriVan.Components
                     {
                         string compType = (string)comp.type;
                         int compId = (int)comp.id + offset;
-                        float panelX = baseX + (float)(comp.position?.x ?? 0);
-                        float panelY = baseY + (float)(comp.position?.y ?? 0);
+                        float componentX = baseX + (float)(comp.position?.x ?? 0);
+                        float componentY = baseY + (float)(comp.position?.y ?? 0);
 
                         // Find which inputs have Principal set
                         var principalInputs = new System.Collections.Generic.List<string>();
@@ -58,8 +58,7 @@ namespace ValriVan.Components
                         if (principalInputs.Count > 0)
                         {
                             // Position panel below the component
-                            float panelPosX = panelX;
-                            float panelPosY = panelY + 65; // 65px below component
+                            float panelPosY = componentY + 65; // 65px below component
 
                             // Create descriptive text
                             string panelText;
@@ -86,8 +85,8 @@ namespace ValriVan.Components
                             };
 
                             // Create the panel
-                            var position = new System.Drawing.PointF(panelPosX, panelPosY);
-                            RhinoApp.WriteLine($"Creating enhanced panel: '{panelText}' at ({panelPosX:F0}, {panelPosY:F0})");
+                            var position = new System.Drawing.PointF(componentX, panelPosY);
+                            RhinoApp.WriteLine($"Creating enhanced panel: '{panelText}' at ({componentX:F0}, {panelPosY:F0})");
                             GraphUtil.InstantiateComponent(doc, panelAddition, position);
 
                             RhinoApp.WriteLine($"✅ Enhanced Principal indicator created for {compType}!");

@@ -85,9 +85,8 @@ namespace ValriVan.Components
                     bool anyComponentsFound = false;
                     foreach (var addition in lastPromptData.Additions)
                     {
-                        int expectedId = addition.Id;
                         IGH_DocumentObject foundObject;
-                        if (GraphUtil.TryGetCreatedComponent(expectedId, out foundObject))
+                        if (GraphUtil.TryGetCreatedComponent(addition.Id, out foundObject))
                         {
                             anyComponentsFound = true;
                             break;
@@ -240,10 +239,10 @@ namespace ValriVan.Components
                             RelativeY = relativeY
                         });
                         
-                        string hasState = componentState != null ? $"with {componentState.Count} state properties" : "no special state";
+                        string stateInfo = componentState != null ? $"with {componentState.Count} state properties" : "no special state";
                         
                         RhinoApp.WriteLine($"ProcessJson: Prepared component {addition.Id}: {addition.Name} " +
-                            $"(GUID: {addition.Guid}) {hasState}, {inputParameterSettings.Count} input settings, {outputParameterSettings.Count} output settings");
+                            $"(GUID: {addition.Guid}) {stateInfo}, {inputParameterSettings.Count} input settings, {outputParameterSettings.Count} output settings");
                     }
                     catch (Exception ex)
                     {
@@ -327,7 +326,7 @@ namespace ValriVan.Components
                         
                         // ✅ CRITICAL: Final refresh after ALL processing is complete
                         Instances.ActiveCanvas.Document.ScheduleSolution(100, finalDoc => {
-                            ((System.Windows.Forms.Control)Instances.ActiveCanvas).Refresh();
+                            Instances.ActiveCanvas.Refresh();
                             Instances.ActiveCanvas.Document.NewSolution(false);
                             RhinoApp.WriteLine("🔄 Final canvas refresh completed after connections");
                         });
@@ -339,7 +338,7 @@ namespace ValriVan.Components
                     
                     // ✅ CRITICAL: Refresh even when no connections to process
                     Instances.ActiveCanvas.Document.ScheduleSolution(200, d => {
-                        ((System.Windows.Forms.Control)Instances.ActiveCanvas).Refresh();
+                        Instances.ActiveCanvas.Refresh();
                         Instances.ActiveCanvas.Document.NewSolution(false);
                         RhinoApp.WriteLine("🔄 Final canvas refresh completed (no connections)");
                     });
