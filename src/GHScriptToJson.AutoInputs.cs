@@ -115,11 +115,11 @@ namespace ValriVan.Components
         {
             try
             {
-                // Generate consistent IDs like GHJsonToScript does
+                // Generate consistent IDs like GraphUtil does
                 int baseID = Math.Abs(InstanceGuid.GetHashCode());
                 RegisterComponent(baseID, this);
                 float canvasOffsetX = 200f;
-                float componentX = Attributes.Pivot.X - canvasOffsetX;
+                float toggleX = Attributes.Pivot.X - canvasOffsetX;
                 float componentY = Attributes.Pivot.Y;
             
                 // SAFE APPROACH: Use proper Grasshopper component creation and connection
@@ -133,7 +133,7 @@ namespace ValriVan.Components
                         Id = baseID + 1,
                         Value = "false"
                     };
-                    var myLibraryPoint = new PointF(componentX, componentY - 20f);
+                    var myLibraryPoint = new PointF(toggleX, componentY - 20f);
                 
                     // Create component
                     SafeInstantiateComponent(document, myLibraryToggle, myLibraryPoint);
@@ -155,7 +155,7 @@ namespace ValriVan.Components
                         Id = baseID + 2,
                         Value = "false" // Set to true to contribute to My Library
                     };
-                    var contributePoint = new PointF(componentX, componentY + 20f);
+                    var contributePoint = new PointF(toggleX, componentY + 20f);
                     
                     // Create component
                     SafeInstantiateComponent(document, contributeToggle, contributePoint);
@@ -277,11 +277,11 @@ namespace ValriVan.Components
         {
             try
             {
-                // Generate consistent IDs like GHJsonToScript does
+                // Generate consistent IDs like GraphUtil does
                 int baseID = Math.Abs(InstanceGuid.GetHashCode());
                 RegisterComponent(baseID, this);
                 float canvasOffsetX = 200f;
-                float componentX = Attributes.Pivot.X - canvasOffsetX;
+                float toggleX = Attributes.Pivot.X - canvasOffsetX;
                 float componentY = Attributes.Pivot.Y;
             
                 // SAFE APPROACH: Use proper Grasshopper component creation and connection
@@ -295,7 +295,7 @@ namespace ValriVan.Components
                         Id = baseID + 1,
                         Value = "false"
                     };
-                    var myLibraryPoint = new PointF(componentX, componentY - 20f);
+                    var myLibraryPoint = new PointF(toggleX, componentY - 20f);
                 
                     // Create component
                     InstantiateComponent(document, myLibraryToggle, myLibraryPoint);
@@ -317,7 +317,7 @@ namespace ValriVan.Components
                         Id = baseID + 2,
                         Value = "false" // Set to true to contribute to My Library
                     };
-                    var contributePoint = new PointF(componentX, componentY + 20f);
+                    var contributePoint = new PointF(toggleX, componentY + 20f);
                     
                     // Create component
                     InstantiateComponent(document, contributeToggle, contributePoint);
@@ -363,18 +363,18 @@ namespace ValriVan.Components
         {
             try
             {
-                // Generate consistent IDs like GHJsonToScript does
+                // Generate consistent IDs like GraphUtil does
                 int baseID = Math.Abs(InstanceGuid.GetHashCode());
                 RegisterComponent(baseID, this);
                 float canvasOffsetX = 200f;
-                float componentX = Attributes.Pivot.X - canvasOffsetX;
+                float toggleX = Attributes.Pivot.X - canvasOffsetX;
                 float componentY = Attributes.Pivot.Y;
             
                 // Toggle for "My Library" input (parameter 0 of this component)
-                CreateAutoInputToggle(document, 0, baseID + 1, "My Library", componentX, componentY - 20f, "false");
+                CreateAutoInputToggle(document, 0, baseID + 1, "My Library", toggleX, componentY - 20f, "false");
                 
                 // Toggle for "Contribute" input (parameter 1 of this component)  
-                CreateAutoInputToggle(document, 1, baseID + 2, "Contribute", componentX, componentY + 20f, "true");
+                CreateAutoInputToggle(document, 1, baseID + 2, "Contribute", toggleX, componentY + 20f, "true");
             }
             catch (Exception ex)
             {
@@ -446,7 +446,7 @@ namespace ValriVan.Components
                     return true;
                 }
                 
-                // Use the exact method that GHJsonToScript uses for consistency
+                // Use the exact method that GraphUtil uses for consistency
                 IGH_ObjectProxy objProxy = Instances.ComponentServer?.FindObjectByName(addition.Name, true, true);
                 if (objProxy == null)
                 {
@@ -464,7 +464,7 @@ namespace ValriVan.Components
                     _createdComponents.Remove(addition.Id);
                 _createdComponents.Add(addition.Id, component);
                 
-                // Add to document using the same parameters as GHJsonToScript
+                // Add to document using the same parameters as GraphUtil
                 doc.AddObject(component, false, Int32.MaxValue);
                 
                 // Set position
@@ -523,26 +523,26 @@ namespace ValriVan.Components
                     return;
                 }
                 
-                // Apply same type-based logic as GHJsonToScript
+                // Apply same type-based logic as GraphUtil
                 if (fromComponent is IGH_Param fromParam && toComponent is IGH_Param toParam)
                 {
-                    // Use the same approach as GHJsonToScript: direct type checking
+                    // Use the same approach as GraphUtil: direct type checking
                     toParam.AddSource(fromParam);
                     toParam.CollectData();
                     toParam.ComputeData();
                     return;
                 }
 
-                // Handle parameter connections (toggle -> input parameter) - same as GHJsonToScript
+                // Handle parameter connections (toggle -> input parameter) - same as GraphUtil
                 var toggleOutput = GetParam(fromComponent, pairing.From, false);
                 var componentInput = GetParam(toComponent, pairing.To, true);
                 
                 if (toggleOutput != null && componentInput != null)
                 {
-                    // Use the same method as GHJsonToScript: AddSource instead of PersistentSources
+                    // Use the same method as GraphUtil: AddSource instead of PersistentSources
                     componentInput.AddSource(toggleOutput);
                     
-                    // CRITICAL: Trigger immediate data collection and processing like GHJsonToScript
+                    // CRITICAL: Trigger immediate data collection and processing like GraphUtil
                     componentInput.CollectData();
                     componentInput.ComputeData();
 
@@ -718,7 +718,7 @@ namespace ValriVan.Components
                     return;
                 }
                 
-                // Use the exact method that GHJsonToScript uses
+                // Use the exact method that GraphUtil uses
                 var objProxy = Instances.ComponentServer.FindObjectByName(addition.Name, true, true);
                 if (objProxy == null) 
                 {
@@ -736,7 +736,7 @@ namespace ValriVan.Components
                     _createdComponents.Remove(addition.Id);
                 _createdComponents.Add(addition.Id, component);
                 
-                // Add to document using the same parameters as GHJsonToScript
+                // Add to document using the same parameters as GraphUtil
                 doc.AddObject(component, false, Int32.MaxValue);
                 component.Attributes.Pivot = pivot;
                 
@@ -776,10 +776,10 @@ namespace ValriVan.Components
                 
                 // Log target component type
                 Rhino.RhinoApp.WriteLine($"Target component type: {toComponent.GetType().Name}");
-                // Apply same type-based logic as GHJsonToScript
+                // Apply same type-based logic as GraphUtil
                 if (fromComponent is IGH_Param fromParam && toComponent is IGH_Param toParam)
                 {
-                    // Use the same approach as GHJsonToScript: direct type checking
+                    // Use the same approach as GraphUtil: direct type checking
                     toParam.AddSource(fromParam);
                     toParam.CollectData();
                     toParam.ComputeData();
@@ -800,7 +800,7 @@ namespace ValriVan.Components
                     return;
                 }
                 
-                // Use AddSource like GHJsonToScript instead of PersistentSources
+                // Use AddSource like GraphUtil instead of PersistentSources
                 componentInput.AddSource(toggleOutput);
                 
                 // CRITICAL: Trigger immediate data collection and processing
@@ -900,17 +900,17 @@ namespace ValriVan.Components
             
             try
             {
-                // Match the GHJsonToScript pattern exactly
+                // Match the GraphUtil pattern exactly
                 switch (component)
                 {
                     case GH_NumberSlider ghNumberSlider:
-                        if (double.TryParse(addition.Value, out var numb))
+                        if (double.TryParse(addition.Value, out var sliderValue))
                         {
-                            ghNumberSlider.Slider.Minimum = new Decimal(0, 0, 0, false, 1);
-                            ghNumberSlider.Slider.Maximum = new Decimal(1000, 0, 0, false, 1);
+                            ghNumberSlider.Slider.Minimum = 0.0m;
+                            ghNumberSlider.Slider.Maximum = 100.0m;
                             ghNumberSlider.Slider.DecimalPlaces = 0;
-                            numb = Math.Max((double)(Decimal)ghNumberSlider.Slider.Minimum, Math.Min(numb, (double)(Decimal)ghNumberSlider.Slider.Maximum));
-                            ghNumberSlider.Slider.Value = (Decimal)numb;
+                            sliderValue = Math.Max((double)ghNumberSlider.Slider.Minimum, Math.Min(sliderValue, (double)ghNumberSlider.Slider.Maximum));
+                            ghNumberSlider.Slider.Value = (Decimal)sliderValue;
                         }
                         break;
                         
@@ -983,19 +983,19 @@ namespace ValriVan.Components
                         break;
                         
                     case "Graph Mapper":
-                        ExtractGraphMapperStateDebug(obj as IGH_Param, state);
+                        ExtractGraphMapperState(obj as IGH_Param, state);
                         break;
                         
                     case "Gene Pool":
-                        ExtractGenePoolStateDebug(obj as IGH_Param, state);
+                        ExtractGenePoolState(obj as IGH_Param, state);
                         break;
                         
                     case "Colour Swatch":
-                        ExtractColorSwatchStateDebug(obj as IGH_Param, state);
+                        ExtractColorSwatchState(obj as IGH_Param, state);
                         break;
                         
                     case "Path Mapper":
-                        ExtractPathMapperStateDebug(obj as IGH_Param, state);
+                        ExtractPathMapperState(obj as IGH_Param, state);
                         break;
                         
                     case "Panel":

@@ -93,7 +93,7 @@ namespace ValriVan.Components
         /// <summary>
         /// Debug version of GraphMapper extraction using reflection on the graph object
         /// </summary>
-        private void ExtractGraphMapperStateDebug(IGH_Param param, Dictionary<string, object> state)
+        private void ExtractGraphMapperState(IGH_Param param, Dictionary<string, object> state)
         {
             try
             {
@@ -131,8 +131,7 @@ namespace ValriVan.Components
                                     var value = prop.GetValue(graphObj);
                                     if (value != null)
                                     {
-                                        var serialized = SerializeInterval(value);
-                                        state[prop.Name.ToLower()] = serialized;
+                                        state[prop.Name.ToLower()] = SerializeInterval(value);
                                     }
                                 }
                                 catch (Exception)
@@ -164,7 +163,7 @@ namespace ValriVan.Components
         /// <summary>
         /// Debug version of GenePool extraction using reflection on known properties
         /// </summary>
-        private void ExtractGenePoolStateDebug(IGH_Param param, Dictionary<string, object> state)
+        private void ExtractGenePoolState(IGH_Param param, Dictionary<string, object> state)
         {
             try
             {
@@ -174,8 +173,7 @@ namespace ValriVan.Components
                 var countProperty = paramType.GetProperty("Count");
                 if (countProperty != null)
                 {
-                    var countValue = countProperty.GetValue(param);
-                    state["chromosomeCount"] = Convert.ToInt32(countValue);
+                    state["chromosomeCount"] = Convert.ToInt32(countProperty.GetValue(param));
                 }
 
                 // Try to access properties that we know exist from original extraction methods
@@ -233,7 +231,7 @@ namespace ValriVan.Components
         /// <summary>
         /// Debug version of ColorSwatch extraction using reflection on the swatch colour
         /// </summary>
-        private void ExtractColorSwatchStateDebug(IGH_Param param, Dictionary<string, object> state)
+        private void ExtractColorSwatchState(IGH_Param param, Dictionary<string, object> state)
         {
             try
             {
@@ -251,8 +249,7 @@ namespace ValriVan.Components
                         
                         if (swatchValue is System.Drawing.Color colorValue)
                         {
-                            var colorObj = new { R = colorValue.R, G = colorValue.G, B = colorValue.B, A = colorValue.A };
-                            state["swatchColour"] = colorObj;
+                            state["swatchColour"] = new { R = colorValue.R, G = colorValue.G, B = colorValue.B, A = colorValue.A };
                         }
                         else
                         {
@@ -290,7 +287,7 @@ namespace ValriVan.Components
         /// <summary>
         /// Debug version of PathMapper extraction that collects source and target patterns from lexers
         /// </summary>
-        private void ExtractPathMapperStateDebug(IGH_Param param, Dictionary<string, object> state)
+        private void ExtractPathMapperState(IGH_Param param, Dictionary<string, object> state)
         {
             try
             {
@@ -310,13 +307,13 @@ namespace ValriVan.Components
                             lexersList.Add(lexer);
                         }
                         
-                        // Use the working PathMapper extraction logic
+                        // Extract the patterns of each lexer
                         var lexerData = new Dictionary<string, object>();
                         for (int i = 0; i < lexersList.Count; i++)
                         {
                             var lexer = lexersList[i];
                             
-                            ExtractPatternsFromLexerWorking(lexer, lexerData, $"lexer{i}");
+                            ExtractPatternsFromLexer(lexer, lexerData, $"lexer{i}");
                         }
                         
                         // Now extract the specific source and target patterns
@@ -366,7 +363,7 @@ namespace ValriVan.Components
         /// <summary>
         /// Working version of PathMapper lexer extraction that finds actual pattern properties
         /// </summary>
-        private void ExtractPatternsFromLexerWorking(object lexer, Dictionary<string, object> state, string prefix)
+        private void ExtractPatternsFromLexer(object lexer, Dictionary<string, object> state, string prefix)
         {
             try
             {
@@ -469,7 +466,7 @@ namespace ValriVan.Components
                                 {
                                     // Direct lexer component found
                                     
-                                    ExtractPatternsFromLexerWorking(value, state, $"{prefix}_{propName.ToLower()}");
+                                    ExtractPatternsFromLexer(value, state, $"{prefix}_{propName.ToLower()}");
                                 }
                             }
                         }
@@ -629,7 +626,7 @@ namespace ValriVan.Components
         /// <summary>
         /// Flags custom curve data when a curve property holds a value
         /// </summary>
-        private void ExtractCurveDataIfNonLinear(IGH_Param param, Dictionary<string, object> state)
+        private void ExtractCurveData(IGH_Param param, Dictionary<string, object> state)
         {
             try
             {
@@ -756,7 +753,7 @@ namespace ValriVan.Components
         /// <summary>
         /// Extracts GenePool ranges when any can be serialized
         /// </summary>
-        private void ExtractGenePoolRangesIfNonDefault(IGH_Param param, Dictionary<string, object> state)
+        private void ExtractGenePoolRanges(IGH_Param param, Dictionary<string, object> state)
         {
             try
             {
@@ -786,7 +783,7 @@ namespace ValriVan.Components
         /// <summary>
         /// Extracts GenePool values when any are present
         /// </summary>
-        private void ExtractGenePoolValuesIfNonDefault(IGH_Param param, Dictionary<string, object> state)
+        private void ExtractGenePoolValues(IGH_Param param, Dictionary<string, object> state)
         {
             try
             {
@@ -917,10 +914,10 @@ namespace ValriVan.Components
                     {
                         // Check if it's an interval and not default
                         var serialized = SerializeInterval(value);
-                        if (serialized is { } intervalAnon)
+                        if (serialized != null)
                         {
                             // Simple check - if min or max is not 0 or 1, it's likely non-default
-                            dynamic interval = intervalAnon;
+                            dynamic interval = serialized;
                             if (interval.min != 0.0 || interval.max != 1.0)
                             {
                                 state[propertyName.ToLower()] = serialized;

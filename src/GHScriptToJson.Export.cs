@@ -37,13 +37,11 @@ namespace ValriVan.Components
                         {
                             if (prop.PropertyType == typeof(bool))
                             {
-                                bool value = (bool)prop.GetValue(param);
-                                additionalSettings[prop.Name] = value;
+                                additionalSettings[prop.Name] = prop.GetValue(param);
                             }
                             else if (prop.PropertyType.IsEnum)
                             {
-                                var value = prop.GetValue(param);
-                                additionalSettings[prop.Name] = value.ToString();
+                                additionalSettings[prop.Name] = prop.GetValue(param).ToString();
                             }
                             else if (prop.PropertyType == typeof(string))
                             {
@@ -85,7 +83,7 @@ namespace ValriVan.Components
                     // Apply Reparameterize setting for Curve parameters only
                     if (setting.isReparameterized)
                     {
-                        bool success = TrySetReparameterizeState(param, setting.isReparameterized);
+                        TrySetReparameterizeState(param, setting.isReparameterized);
                     }
 
                     // Apply additional settings
@@ -474,13 +472,13 @@ namespace ValriVan.Components
                         }
                         
                         // Add current script to the array
-                        dynamic compiledEntry = JsonConvert.DeserializeObject<object>(json);
+                        dynamic exportedScript = JsonConvert.DeserializeObject<object>(json);
                         var compiledData = new
                         {
                             exported_date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                             source_file = Path.GetFileName(fileName),
-                            Description = compiledEntry.Description,
-                            output = compiledEntry.output,
+                            Description = exportedScript.Description,
+                            output = exportedScript.output,
                             User = userInfo != null && !string.IsNullOrWhiteSpace(userInfo.FullName) ? userInfo : null
                         };
                         allScripts.Add(compiledData);

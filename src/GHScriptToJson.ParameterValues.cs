@@ -64,17 +64,17 @@ namespace ValriVan.Components
                         YAxis = new { X = gpl.Value.YAxis.X, Y = gpl.Value.YAxis.Y, Z = gpl.Value.YAxis.Z } 
                     };
                 }
-                else if (value is GH_Interval gi)
+                else if (value is GH_Interval ghInterval)
                 {
-                    return new { Min = gi.Value.Min, Max = gi.Value.Max };
+                    return new { Min = ghInterval.Value.Min, Max = ghInterval.Value.Max };
                 }
                 else if (value is GH_Number gn)
                 {
                     return gn.Value;
                 }
-                else if (value is GH_Integer gi2)
+                else if (value is GH_Integer ghInteger)
                 {
-                    return gi2.Value;
+                    return ghInteger.Value;
                 }
                 else if (value is GH_Boolean gb)
                 {
@@ -245,8 +245,7 @@ namespace ValriVan.Components
                         }
                         else if (prop.PropertyType.IsEnum)
                         {
-                            object modeVal = prop.GetValue(param);
-                            string modeStr = modeVal.ToString();
+                            string modeStr = prop.GetValue(param).ToString();
                             settings[attr] = modeStr;
                             if (modeStr.Contains("Principal") && !modeStr.Contains("Not") && !modeStr.Contains("Cannot"))
                             {
@@ -322,8 +321,7 @@ namespace ValriVan.Components
                         }
                         else if (prop.PropertyType.IsEnum)
                         {
-                            object unitVal = prop.GetValue(param);
-                            string unitStr = unitVal.ToString();
+                            string unitStr = prop.GetValue(param).ToString();
                             if (unitStr.ToLower().Contains("degree"))
                             {
                                 settings["UseDegrees"] = true;

@@ -40,7 +40,7 @@ namespace ValriVan.Components
             }
         }
 
-        // Track created components for setting values in Phase 2
+        // Track created components, by id, for setting their values after creation
         private static readonly Dictionary<int, IGH_DocumentObject> _createdComponents = new();
         private static readonly HashSet<int> _initializedComponents = new();
         
@@ -122,7 +122,7 @@ namespace ValriVan.Components
                 Size = new Size(500, 400);
                 StartPosition = FormStartPosition.CenterParent;
 
-                Label label1 = new Label
+                Label whatDoesLabel = new Label
                 {
                     Text = "1. What the script does:",
                     Location = new Point(10, 10),
@@ -136,7 +136,7 @@ namespace ValriVan.Components
                     Multiline = true
                 };
 
-                Label label2 = new Label
+                Label inputsLabel = new Label
                 {
                     Text = "2. What are the inputs of the script:",
                     Location = new Point(10, 110),
@@ -150,7 +150,7 @@ namespace ValriVan.Components
                     Multiline = true
                 };
 
-                Label label3 = new Label
+                Label outputsLabel = new Label
                 {
                     Text = "3. What are the outputs of the script:",
                     Location = new Point(10, 210),
@@ -180,11 +180,11 @@ namespace ValriVan.Components
                     DialogResult = DialogResult.Cancel
                 };
 
-                Controls.Add(label1);
+                Controls.Add(whatDoesLabel);
                 Controls.Add(whatDoesTextBox);
-                Controls.Add(label2);
+                Controls.Add(inputsLabel);
                 Controls.Add(inputsTextBox);
-                Controls.Add(label3);
+                Controls.Add(outputsLabel);
                 Controls.Add(outputsTextBox);
                 Controls.Add(okButton);
                 Controls.Add(cancelButton);
