@@ -49,9 +49,6 @@ namespace ValriVan.Components
                         // If we couldn't parse the structured format, just show the original description
                         response += "Description: " + scriptDescription + "\n\n";
                     }
-
-                    scriptDescription = null;
-                    parsed = null;
                 }
                 else
                 {
@@ -79,8 +76,6 @@ namespace ValriVan.Components
                         {
                             componentCount = components.Count;
                         }
-
-                        components = null;
                     }
 
                     // Add the component count if we found any
@@ -91,16 +86,13 @@ namespace ValriVan.Components
 
                     // No need to list all the components, as that would be too verbose
                     // The user just needs a general idea of what's in the script
-
-                    componentsData = null;
-                    jsonArray = null;
                 }
 
                 // Extract plugin information from component GUIDs
                 try
                 {
-                    string comp = await GetPluginInfoFromScriptComponents(scriptData);
-                    response += $"{comp}\n\n";
+                    string pluginInfo = await GetPluginInfoFromScriptComponents(scriptData);
+                    response += $"{pluginInfo}\n\n";
                 }
                 catch (Exception ex)
                 {

@@ -228,7 +228,7 @@ namespace ValriVan.Components
                     else
                     {
                         // Fallback if the logo can't be loaded
-                        var avatarImg = new Label
+                        var avatarLabel = new Label
                         {
                             Text = "W",
                             Font = new Font("Segoe UI", 14.0f, FontStyle.Bold),
@@ -238,13 +238,13 @@ namespace ValriVan.Components
                             ForeColor = Color.White,
                             TextAlign = ContentAlignment.MiddleCenter
                         };
-                        avatarPanel.Controls.Add(avatarImg);
+                        avatarPanel.Controls.Add(avatarLabel);
                     }
                 }
                 catch
                 {
                     // Fallback if there's any error loading the logo
-                    var avatarImg = new Label
+                    var avatarLabel = new Label
                     {
                         Text = "W",
                         Font = new Font("Segoe UI", 14.0f, FontStyle.Bold),
@@ -254,7 +254,7 @@ namespace ValriVan.Components
                         ForeColor = Color.White,
                         TextAlign = ContentAlignment.MiddleCenter
                     };
-                    avatarPanel.Controls.Add(avatarImg);
+                    avatarPanel.Controls.Add(avatarLabel);
                 }
                 
                 containerPanel.Controls.Add(avatarPanel);

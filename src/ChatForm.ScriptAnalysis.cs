@@ -469,16 +469,16 @@ namespace ValriVan.Components
                                             var pluginGuid = itemObj["guid"]?.ToString();
                                             if (string.IsNullOrEmpty(pluginGuid) || seenPluginGuids.Contains(pluginGuid)) { continue; }
                                             seenPluginGuids.Add(pluginGuid);
-                                            if (itemObj["compatible_plugins"] != null && itemObj["compatible_plugins"] is Newtonsoft.Json.Linq.JArray xArr0)
+                                            if (itemObj["compatible_plugins"] != null && itemObj["compatible_plugins"] is Newtonsoft.Json.Linq.JArray compatiblePlugins)
                                         {
-                                            foreach (var p in xArr0)
+                                            foreach (var compatiblePlugin in compatiblePlugins)
                                             {
-                                                string pluginName = p["name"]?.ToString();
+                                                string pluginName = compatiblePlugin["name"]?.ToString();
                                                 if (!string.IsNullOrEmpty(pluginName))
                                                 {
                                                     var matched = ChatUtils.FindPluginFromGuid(pluginGuid);
-                                                        string version0 = matched?.Version ?? p["version"]?.ToString() ?? "Unknown";
-                                                    collectedPlugins.Add(pluginName + " — Version: v" + version0);
+                                                        string pluginVersion = matched?.Version ?? compatiblePlugin["version"]?.ToString() ?? "Unknown";
+                                                    collectedPlugins.Add(pluginName + " — Version: v" + pluginVersion);
                                                 }
                                             }
                                         }
@@ -494,8 +494,7 @@ namespace ValriVan.Components
                             // Single components: try resolving plugin via local JSON directly
                             if (validPluginGuids.Count == 1)
                             {
-                                var onlyGuid = validPluginGuids[0];
-                                var singlePluginGuid = onlyGuid;
+                                var singlePluginGuid = validPluginGuids[0];
                                 if (!string.IsNullOrEmpty(singlePluginGuid))
                                 {
                                     var plugin = ChatUtils.FindPluginFromGuid(singlePluginGuid);

@@ -606,7 +606,6 @@ namespace ValriVan.Components
 
             // --- Check for error/troubleshooting keywords ---
             bool isErrorOrProblem =
-                promptLower.OfType<char>().Concat(new[] { ' ', '\0' }).Where((_, i) =>
                     promptLower.Contains("error") ||
                     promptLower.Contains("exception") ||
                     promptLower.Contains("problem") ||
@@ -623,7 +622,7 @@ namespace ValriVan.Components
                     promptLower.Contains("wrong") ||
                     promptLower.Contains("stopped working") ||
                     promptLower.Contains("won't work") ||
-                    promptLower.Contains("doesn‚Äôt work")).Any();
+                    promptLower.Contains("doesn‚Äôt work");
 
             // The reply carries HTML links, hence allowHtml; the prompt itself is not echoed into
             // the chat because the echo comes only after this check.
