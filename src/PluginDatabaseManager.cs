@@ -159,15 +159,12 @@ namespace ValriVan.Components
                     }
                 }
 
-                // Filter out built-in Grasshopper plugins
-                var result = pluginNames
+                // Filter out built-in Grasshopper plugins. Names are dropped by substring, so
+                // "GhPython Extras" is filtered out, and the rest are sorted with the default string comparer.
+                return pluginNames
                     .Where(name => !IsBuiltInPluginName(name))
                     .OrderBy(name => name)
                     .ToList();
-
-                // Names were dropped by substring, so "GhPython Extras" is filtered out, and the
-                // rest are sorted with the default string comparer.
-                return result;
             }
             catch (Exception)
             {
@@ -366,7 +363,7 @@ namespace ValriVan.Components
 
                     // Any exception from the request is caught below, so a failed upload still
                     // lets SubmitPluginDataAsync go on to save the cache.
-                    var response = await client.PostAsync(commitUrl, requestContent);
+                    await client.PostAsync(commitUrl, requestContent);
                     // Silent success/failure - no logging for automated operations
                 }
             }

@@ -281,8 +281,8 @@ namespace ValriVan.Components.Search
 
         private static string GetCompiledScriptsPath()
         {
-            string grasshopperFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string compiledPath = Path.Combine(grasshopperFolder, "Grasshopper", "Libraries", "Wolf", "JsonLibrary", "compiled_scripts.json");
+            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string compiledPath = Path.Combine(appData, "Grasshopper", "Libraries", "Wolf", "JsonLibrary", "compiled_scripts.json");
 
             RhinoApp.WriteLine($"Wolf Search: Looking for compiled scripts at: {compiledPath}");
             return compiledPath;

@@ -109,14 +109,13 @@ namespace ValriVan.Components.Search
             var keywordScore = (double)intersection / userKeywords.Count;
 
             // 2. Description contains score (40% weight)
-            var descriptionScore = 0.0;
             var matches = 0;
             foreach (var keyword in userKeywords)
             {
                 if (CompatibilityHelper.ContainsIgnoreCase(scriptDescription, keyword))
                     matches++;
             }
-            descriptionScore = (double)matches / userKeywords.Count;
+            var descriptionScore = (double)matches / userKeywords.Count;
 
             // Weighted final score
             return keywordScore * 0.6 + descriptionScore * 0.4;
@@ -134,15 +133,13 @@ namespace ValriVan.Components.Search
                 "this", "that", "these", "those", "i", "you", "he", "she", "it", "we", "they"
             };
 
-            var keywords = text.ToLower()
+            return text.ToLower()
                 .Split(new char[] { ' ', ',', '.', ';', ':', '!', '?', '(', ')', '[', ']' },
                        StringSplitOptions.RemoveEmptyEntries)
                 .Select(word => word.Trim())
                 .Where(word => word.Length > 2 && !stopWords.Contains(word))
                 .Distinct()
                 .ToList();
-
-            return keywords.ToList();
         }
 
         private static List<ScriptEntry> _cachedScripts = null;
