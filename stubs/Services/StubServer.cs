@@ -79,7 +79,7 @@ namespace WolfServices
         {
             int status = 404;
             string body = "{\"error\":\"Not found\"}";
-            string type = "application/json";
+            string contentType = "application/json";
             try
             {
                 string raw = ctx.Request.RawUrl.Split('?')[0];
@@ -102,7 +102,7 @@ namespace WolfServices
                         {
                             status = 200;
                             body = File.ReadAllText(file, Encoding.UTF8);
-                            type = "text/plain";
+                            contentType = "text/plain";
                         }
                     }
                 }
@@ -131,7 +131,7 @@ namespace WolfServices
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
                 ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = type + "; charset=utf-8";
+                ctx.Response.ContentType = contentType + "; charset=utf-8";
                 ctx.Response.ContentLength64 = bytes.Length;
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 ctx.Response.OutputStream.Close();

@@ -77,13 +77,13 @@ namespace Wolf.Tests
             }
         }
 
-        private static void Text(Form form, string box, string text) => ((TextBox)Host.Get(form, box)).Text = text;
+        private static void SetText(Form form, string box, string text) => ((TextBox)Host.Get(form, box)).Text = text;
 
         /// <summary>Does what the Save button does (its handler) and returns the message shown, if any.</summary>
         private static string PressSave(UserInfoForm form, string fullName, string email)
         {
-            Text(form, "fullNameTextBox", fullName);
-            Text(form, "emailTextBox", email);
+            SetText(form, "fullNameTextBox", fullName);
+            SetText(form, "emailTextBox", email);
             return MessageShownBy(() => Host.Call(form, "OkButton_Click", form, EventArgs.Empty));
         }
 

@@ -9,12 +9,12 @@ namespace Wolf.Tests
 {
     public class UserInfoTests
     {
-        private static readonly string File_ = Path.Combine(Host.AppData, "Wolf", "user_info.json");
+        private static readonly string UserInfoFile = Path.Combine(Host.AppData, "Wolf", "user_info.json");
 
         public UserInfoTests()
         {
             Host.NewEditor();
-            File.Delete(File_);
+            File.Delete(UserInfoFile);
         }
 
         private static void ClickMenu(IGH_DocumentObject obj, string text)
@@ -41,7 +41,7 @@ namespace Wolf.Tests
                 });
             });
             var info = Host.Place(new UserInfoComponent());
-            Assert.True(Host.Pump(3000, () => File.Exists(File_)));
+            Assert.True(Host.Pump(3000, () => File.Exists(UserInfoFile)));
             Host.Pump(100);
             Assert.Contains("\"FullName\": \"Ada Lovelace\"", Host.Output(info));
             Assert.Equal("ada@mail.example", UserInfoComponent.GetCurrentUserInfo().Email);
@@ -65,7 +65,7 @@ namespace Wolf.Tests
             ClickMenu(info, "View Current Info");
             Host.CloseMessageBox();
             ClickMenu(info, "Clear User Info");
-            Assert.False(File.Exists(File_));
+            Assert.False(File.Exists(UserInfoFile));
             Assert.Equal("{}", Host.Output(info));
             Assert.Null(UserInfoComponent.GetCurrentUserInfo());
         }

@@ -16,7 +16,7 @@ namespace Wolf.Tests
     /// <summary>The Wolf component and its chat window.</summary>
     public class WolfTests
     {
-        private static readonly string Library = Path.Combine(Host.LibraryFolder, "compiled_scripts.json");
+        private static readonly string LibraryFile = Path.Combine(Host.LibraryFolder, "compiled_scripts.json");
 
         public WolfTests()
         {
@@ -44,7 +44,7 @@ namespace Wolf.Tests
                 source_file = "GH2JSON_test.json",
                 output = new { components, connections = new object[0] }
             };
-            File.WriteAllText(Library, JsonConvert.SerializeObject(new[] { entry }));
+            File.WriteAllText(LibraryFile, JsonConvert.SerializeObject(new[] { entry }));
         }
 
         [Fact]
@@ -58,13 +58,13 @@ namespace Wolf.Tests
 
             var menu = new ContextMenuStrip();
             wolf.AppendMenuItems(menu);
-            var models = (ToolStripMenuItem)menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model");
+            var models = menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model");
             Assert.True(((ToolStripMenuItem)models.DropDownItems[0]).Checked);
             models.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "Alpha Wolf").PerformClick();
             Assert.Equal("Alpha Wolf", wolf.Message);
             menu = new ContextMenuStrip();
             wolf.AppendMenuItems(menu);
-            var checkedModels = ((ToolStripMenuItem)menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model")).DropDownItems.OfType<ToolStripMenuItem>().Where(i => i.Checked);
+            var checkedModels = menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model").DropDownItems.OfType<ToolStripMenuItem>().Where(i => i.Checked);
             Assert.Equal("Alpha Wolf", checkedModels.Single().Text);
             Assert.Contains(menu.Items.OfType<ToolStripMenuItem>(), i => i.Text == "Reset Chat");
 
@@ -95,7 +95,7 @@ namespace Wolf.Tests
             var wolf = PlaceWolf();
             var menu = new ContextMenuStrip();
             wolf.AppendMenuItems(menu);
-            ((ToolStripMenuItem)menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model")).DropDownItems
+            menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Select Model").DropDownItems
                 .OfType<ToolStripMenuItem>().Single(i => i.Text == "Wolf Community").PerformClick();
             var file = Path.Combine(Host.AppData, "wolf.ghx");
             Host.Document.SaveToFile(file);
