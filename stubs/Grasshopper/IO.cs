@@ -12,7 +12,6 @@ namespace GH_IO.Serialization
     /// </summary>
     public interface GH_IWriter
     {
-        string Name { get; }
         void SetString(string itemName, string itemValue);
         void SetString(string itemName, int itemIndex, string itemValue);
         void SetBoolean(string itemName, bool itemValue);
@@ -28,9 +27,7 @@ namespace GH_IO.Serialization
     /// </summary>
     public interface GH_IReader
     {
-        string Name { get; }
         bool ItemExists(string itemName);
-        bool ItemExists(string itemName, int itemIndex);
         string GetString(string itemName);
         string GetString(string itemName, int itemIndex);
         bool GetBoolean(string itemName);
@@ -60,7 +57,6 @@ namespace GH_IO.Serialization
 
         public string Name { get; }
         public int Index { get; }
-        public IList<GH_Chunk> Chunks => _chunks.AsReadOnly();
 
         private void Set(string name, int index, string value)
         {
@@ -83,7 +79,6 @@ namespace GH_IO.Serialization
         public void SetGuid(string itemName, Guid itemValue) => Set(itemName, -1, itemValue.ToString());
 
         public bool ItemExists(string itemName) => Get(itemName, -1) != null;
-        public bool ItemExists(string itemName, int itemIndex) => Get(itemName, itemIndex) != null;
         public string GetString(string itemName) => Get(itemName, -1);
         public string GetString(string itemName, int itemIndex) => Get(itemName, itemIndex);
         public bool GetBoolean(string itemName) => Get(itemName, -1) == "true";

@@ -1,6 +1,5 @@
 // Stand-in for the CAD host's application object and geometry types (RhinoCommon), as the plug-in uses them.
 using System;
-using System.Globalization;
 
 namespace Rhino
 {
@@ -15,11 +14,6 @@ namespace Rhino
         {
             Console.WriteLine(message);
         }
-
-        public static void WriteLine(string format, params object[] args)
-        {
-            Console.WriteLine(string.Format(CultureInfo.CurrentCulture, format, args));
-        }
     }
 }
 
@@ -31,7 +25,6 @@ namespace Rhino.Geometry
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
-        public static Point3d Origin => new Point3d(0, 0, 0);
         public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
@@ -53,7 +46,6 @@ namespace Rhino.Geometry
         public Point3d Origin { get; set; }
         public Vector3d XAxis { get; set; }
         public Vector3d YAxis { get; set; }
-        public static Plane WorldXY => new Plane(Point3d.Origin, new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
         public override string ToString() => $"O({Origin}) X({XAxis}) Y({YAxis})";
     }
 

@@ -58,12 +58,6 @@ namespace WolfServices
             _thread.Start();
         }
 
-        public void Stop()
-        {
-            if (_listener.IsListening) _listener.Stop();
-            _listener.Close();
-        }
-
         private void Listen()
         {
             while (_listener.IsListening)

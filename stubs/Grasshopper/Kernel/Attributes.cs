@@ -17,7 +17,6 @@ namespace Grasshopper.Kernel
         IGH_DocumentObject DocObject { get; }
         IGH_Attributes Parent { get; }
         IGH_Attributes GetTopLevel { get; }
-        bool IsTopLevel { get; }
         PointF Pivot { get; set; }
         RectangleF Bounds { get; set; }
         bool Selected { get; set; }
@@ -40,7 +39,6 @@ namespace Grasshopper.Kernel
         public IGH_DocumentObject DocObject => Owner;
         public virtual IGH_Attributes Parent => null;
         public IGH_Attributes GetTopLevel => Parent == null ? this : Parent.GetTopLevel;
-        public bool IsTopLevel => Parent == null;
         public RectangleF Bounds { get; set; }
         public bool Selected { get; set; }
 

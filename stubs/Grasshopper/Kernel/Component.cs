@@ -20,9 +20,7 @@ namespace Grasshopper.Kernel
     public interface IGH_DataAccess
     {
         bool GetData<T>(int index, ref T destination);
-        bool GetData<T>(string name, ref T destination);
         bool SetData(int paramIndex, object data);
-        bool SetData(string paramName, object data);
     }
 
     public class GH_ComponentParamServer
@@ -100,7 +98,6 @@ namespace Grasshopper.Kernel
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
         protected abstract void SolveInstance(IGH_DataAccess DA);
         protected virtual void BeforeSolveInstance() { }
-        protected virtual void AfterSolveInstance() { }
 
         public override void CreateAttributes()
         {
@@ -150,7 +147,6 @@ namespace Grasshopper.Kernel
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {missing.NickName} failed to collect data");
                 else
                     SolveInstance(new GH_DataAccess(this));
-                AfterSolveInstance();
             }
             catch (Exception e)
             {
@@ -208,9 +204,6 @@ namespace Grasshopper.Kernel
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 AddParameter(new Param_String(), name, nickname, description, access);
 
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_Boolean(), name, nickname, description, access);
-
             public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 AddParameter(new Param_Number(), name, nickname, description, access);
         }
@@ -267,16 +260,10 @@ namespace Grasshopper.Kernel
             return false;
         }
 
-        public bool GetData<T>(string name, ref T destination) =>
-            GetData(_component.Params.Input.FindIndex(p => p.Name == name), ref destination);
-
         public bool SetData(int paramIndex, object data)
         {
             if (paramIndex < 0 || paramIndex >= _component.Params.Output.Count) return false;
             return ((IGH_ParamInternals)_component.Params.Output[paramIndex]).SetVolatileItem(data);
         }
-
-        public bool SetData(string paramName, object data) =>
-            SetData(_component.Params.Output.FindIndex(p => p.Name == paramName), data);
     }
 }

@@ -18,14 +18,11 @@ namespace Grasshopper.Kernel
         private bool _solving;
 
         public IList<IGH_DocumentObject> Objects => _objects.AsReadOnly();
-        public int ObjectCount => _objects.Count;
 
         /// <summary>
         /// Where the document was last saved or loaded; null for a new one.
         /// </summary>
         public string FilePath { get; set; }
-
-        public bool SolutionInProgress => _solving;
 
         /// <summary>
         /// Adds an object (at the end when index is out of range), then calls its AddedToDocument;

@@ -19,8 +19,6 @@ namespace Grasshopper.Kernel
 
     public enum GH_DataMapping { None, Flatten, Graft }
 
-    public enum GH_ParamKind { floating, input, output }
-
     public interface IGH_InstanceDescription
     {
         string Name { get; set; }
@@ -102,11 +100,6 @@ namespace Grasshopper.Kernel
 
         public abstract void CreateAttributes();
 
-        public void NewInstanceGuid(Guid id)
-        {
-            InstanceGuid = id;
-        }
-
         /// <summary>
         /// The document this object (or the component owning this parameter) belongs to.
         /// </summary>
@@ -151,15 +144,6 @@ namespace Grasshopper.Kernel
                 Attributes.Pivot = new PointF((float)reader.GetDouble("PivotX"), (float)reader.GetDouble("PivotY"));
             return true;
         }
-
-        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text) =>
-            Menu_AppendItem(menu, text, null, true, false);
-
-        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click) =>
-            Menu_AppendItem(menu, text, click, true, false);
-
-        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click, bool enabled) =>
-            Menu_AppendItem(menu, text, click, enabled, false);
 
         public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click, bool enabled, bool @checked)
         {

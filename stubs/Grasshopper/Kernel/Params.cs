@@ -20,7 +20,6 @@ namespace Grasshopper.Kernel
         GH_DataMapping DataMapping { get; set; }
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
-        GH_ParamKind Kind { get; }
         Type Type { get; }
         void AddSource(IGH_Param source);
         void RemoveSource(IGH_Param source);
@@ -66,16 +65,6 @@ namespace Grasshopper.Kernel
         /// The component this parameter belongs to, or null for a parameter on its own.
         /// </summary>
         private IGH_Component OwnerComponent => (m_attributes as GH_LinkedParamAttributes)?.Parent?.DocObject as IGH_Component;
-
-        public GH_ParamKind Kind
-        {
-            get
-            {
-                var owner = OwnerComponent;
-                if (owner == null) return GH_ParamKind.floating;
-                return owner.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output;
-            }
-        }
 
         List<Guid> IGH_ParamInternals.PendingSources => _pendingSources;
 

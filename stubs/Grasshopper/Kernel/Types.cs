@@ -213,7 +213,6 @@ namespace Grasshopper.Kernel.Data
     public interface IGH_Structure
     {
         int DataCount { get; }
-        bool IsEmpty { get; }
         IEnumerable<IGH_Goo> AllData(bool skipNulls);
         void Clear();
     }
@@ -226,7 +225,6 @@ namespace Grasshopper.Kernel.Data
         private readonly List<T> _data = new List<T>();
 
         public int DataCount => _data.Count;
-        public bool IsEmpty => _data.Count == 0;
 
         public void Append(T data)
         {
